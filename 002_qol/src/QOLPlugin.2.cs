@@ -16,6 +16,7 @@ using Unity.Mathematics;
 using Object = UnityEngine.Object;
 using System.Collections;
 using BepInEx.Logging;
+namespace qol;
 
 //Quality of Life Plugin, changes missile seekers and buildings, and applies randomness to the movement of AI deployment Bases and Depots
 public partial class QOLPlugin : BaseUnityPlugin

@@ -25,6 +25,7 @@ using MapEditor;
 using Mirage;
 using EventSystem = UnityEngine.EventSystems.EventSystem;
 using UnitRegistry = MapEditor.UnitRegistry;
+namespace qol;
 
 
 
@@ -38,7 +39,7 @@ public partial class QOLPlugin : BaseUnityPlugin
     /// so the wait below does not block SpawnCharacter.
     /// </summary>
     [HarmonyPatch(typeof(NetworkManagerNuclearOption), "SpawnCharacter")]
-    public static class ValidateModdedPlayersPatch
+    public static partial class ValidateModdedPlayersPatch
     {
         [HarmonyPostfix]
         static void Postfix(INetworkPlayer networkPlayer)
@@ -835,7 +836,7 @@ public partial class QOLPlugin : BaseUnityPlugin
     /// This class has no patch methods, and Prepare returns false.
     /// </summary>
     [HarmonyPatch(typeof(UnitRegistry))]
-    public class UnitRegistryDebugPatch
+    public partial class UnitRegistryDebugPatch
     {
         [HarmonyPrepare]
         static bool Prepare() { return false; }

@@ -14,6 +14,7 @@ using qol.PatchConfig;
 using qol.Utilities;
 using UnityEngine;
 using UnityEngine.UI;
+namespace qol;
 // ReSharper disable InconsistentNaming
 
 // ReSharper disable once CheckNamespace

@@ -13,6 +13,7 @@ using BepInEx;
 using HarmonyLib;
 using UnityEngine.UI;
 using qol.CommandProcessing.Processing;
+namespace qol;
 
 public partial class QOLPlugin : BaseUnityPlugin
 {

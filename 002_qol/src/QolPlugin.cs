@@ -22,6 +22,7 @@ using qol.FieldModification.Core;
 using qol.FieldModification.Processors;
 using qol.UI.Branding;
 using qol.UI.Theming;
+namespace qol;
 
 
 [BepInPlugin("com.fennoro.qol", "qol", "1.1.8.0")]

@@ -16,6 +16,7 @@ using TMPro;
 using System.Collections.Generic;
 using qol.HarmonyPatches.ChatCompletion;
 using System.Text.RegularExpressions;
+namespace qol;
 
 
 public partial class QOLPlugin : BaseUnityPlugin

@@ -3,29 +3,29 @@ using System.Collections;
 using NuclearOption.Networking;
 using UnityEngine;
 
-public struct PersistentID
+public partial struct PersistentID
 {
     public int Id;
     public static PersistentID None => new PersistentID();
     public override string ToString() => Id.ToString();
 }
 
-public class UnitDefinition : ScriptableObject
+public partial class UnitDefinition : ScriptableObject
 {
     public string jsonKey;
     public string unitName;
 }
 
-public class AircraftDefinition : UnitDefinition { }
+public partial class AircraftDefinition : UnitDefinition { }
 
-public class Unit : MonoBehaviour
+public partial class Unit : MonoBehaviour
 {
     public UnitDefinition definition;
     public PersistentID persistentID;
     public Rigidbody rb;
 }
 
-public class Aircraft : Unit
+public partial class Aircraft : Unit
 {
     public Pilot[] pilots = new Pilot[0];
     public bool landed;
@@ -57,7 +57,7 @@ public class Aircraft : Unit
     }
 }
 
-public class Pilot : MonoBehaviour
+public partial class Pilot : MonoBehaviour
 {
     public Aircraft aircraft;
     public float health = 100f;
@@ -82,7 +82,7 @@ public class GLOC : MonoBehaviour
     public void OnEnable() { }
 }
 
-public class GameplayUI : MonoBehaviour
+public partial class GameplayUI : MonoBehaviour
 {
     public int hurtFlashes;
 
@@ -92,7 +92,7 @@ public class GameplayUI : MonoBehaviour
     }
 }
 
-public static class GameManager
+public static partial class GameManager
 {
     // The aircraft the local player flies; null when none.
     public static Aircraft localAircraft;
@@ -116,7 +116,7 @@ public class SceneSingleton<T> : MonoBehaviour where T : SceneSingleton<T>
     }
 }
 
-public class CameraStateManager : SceneSingleton<CameraStateManager>
+public partial class CameraStateManager : SceneSingleton<CameraStateManager>
 {
     public Unit followingUnit;
 
@@ -126,19 +126,19 @@ public class CameraStateManager : SceneSingleton<CameraStateManager>
     }
 }
 
-public static class Datum
+public static partial class Datum
 {
     // The floating origin every world object is placed under.
     public static Transform origin => (originObject != null ? originObject : originObject = new GameObject("Datum")).transform;
     private static GameObject originObject;
 }
 
-public static class FastMath
+public static partial class FastMath
 {
     public static Quaternion LookRotation(Vector3 forward) => Quaternion.LookRotation(forward);
 }
 
-public class Shockwave : MonoBehaviour
+public partial class Shockwave : MonoBehaviour
 {
     public PersistentID ownerID;
     public float yield;
@@ -152,7 +152,7 @@ public class Shockwave : MonoBehaviour
 
 namespace NuclearOption.Networking
 {
-    public class Player : MonoBehaviour
+    public partial class Player : MonoBehaviour
     {
         public float mapShownAfter = -1f;
 

@@ -16,8 +16,6 @@ using UnityEngine.SceneManagement;
 
 namespace qol
 {
-    [BepInPlugin("com.fennoro.qol", "qol", "1.1.8.0")]
-    [BepInDependency("com.brarirex.blueprinter.kestrel", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class QOLPlugin : BaseUnityPlugin
     {
         /// <summary>
@@ -921,7 +919,7 @@ namespace qol
             true,
             "Fractures the moon. Looks cool. Requires game restart."
         )]
-        public class MoonBreaker
+        public partial class MoonBreaker
         {
             /// <summary>
             /// This Prepare returns true, so the patch is applied.
