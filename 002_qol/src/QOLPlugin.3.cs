@@ -3,7 +3,6 @@ using HarmonyLib;
 using NuclearOption.Networking;
 using NuclearOption.Networking.Lobbies;
 using Rewired;
-using Rewired.Demos;
 using Steamworks;
 using System;
 using System.Collections;

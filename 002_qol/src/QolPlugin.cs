@@ -14,7 +14,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
 using qol.Multiplayer;
 using qol.Utilities;
-using qol.UI;
 using qol.CommandProcessing.Core;
 using qol.CommandProcessing.Handlers;
 using qol.CommandProcessing.Processing;

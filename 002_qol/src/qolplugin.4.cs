@@ -14,7 +14,6 @@ using qol.PatchConfig;
 using qol.HarmonyPatches.Configs;
 using TMPro;
 using System.Collections.Generic;
-using qol.HarmonyPatches.ChatCompletion;
 using System.Text.RegularExpressions;
 namespace qol;
 

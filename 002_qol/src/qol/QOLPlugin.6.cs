@@ -23,7 +23,7 @@ public partial class QOLPlugin
         {
             // Both canvases are turned back on only when an aircraft is present and the camera is
             // in chase, orbit or map view; other camera modes are left to the game.
-            if (SceneSingleton<CombatHUD>.i.aircraft != null && (CameraStateManager.cameraMode == CameraMode.Chase || CameraStateManager.cameraMode == CameraMode.Orbit || CameraStateManager.cameraMode == CameraMode.Map))
+            if (SceneSingleton<CombatHUD>.i.aircraft != null && (CameraStateManager.cameraMode == CameraMode.chase || CameraStateManager.cameraMode == CameraMode.orbit || CameraStateManager.cameraMode == CameraMode.map))
             {
                 FlightHud.EnableCanvas(true);
                 DynamicMap.EnableCanvas(true);
@@ -47,7 +47,7 @@ public partial class QOLPlugin
             
             // Same check as in Maximize, so the HUD survives the map being opened or closed in
             // these views.
-            if (SceneSingleton<CombatHUD>.i.aircraft != null && (CameraStateManager.cameraMode == CameraMode.Chase || CameraStateManager.cameraMode == CameraMode.Orbit || CameraStateManager.cameraMode == CameraMode.Map))
+            if (SceneSingleton<CombatHUD>.i.aircraft != null && (CameraStateManager.cameraMode == CameraMode.chase || CameraStateManager.cameraMode == CameraMode.orbit || CameraStateManager.cameraMode == CameraMode.map))
             {
                 FlightHud.EnableCanvas(true);
                 DynamicMap.EnableCanvas(true);
@@ -70,7 +70,7 @@ public partial class QOLPlugin
         {
             // Runs after the orbit camera has taken over, so the game's own canvas changes on
             // entering the state are replaced.
-            if (SceneSingleton<CombatHUD>.i.aircraft != null && (CameraStateManager.cameraMode == CameraMode.Chase || CameraStateManager.cameraMode == CameraMode.Orbit || CameraStateManager.cameraMode == CameraMode.Map))
+            if (SceneSingleton<CombatHUD>.i.aircraft != null && (CameraStateManager.cameraMode == CameraMode.chase || CameraStateManager.cameraMode == CameraMode.orbit || CameraStateManager.cameraMode == CameraMode.map))
             {
                 FlightHud.EnableCanvas(true);
                 DynamicMap.EnableCanvas(true);

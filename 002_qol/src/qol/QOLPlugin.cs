@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using Missile;
+using static Missile;
 using Mirage;
 using NuclearOption.SavedMission;
 using qol.HarmonyPatches.Configs;
