@@ -1,11 +1,11 @@
-// Stand-in for Rewired, the game's input library: the plug-ins only import its namespaces, which exist through a type each.
-// No Rewired.Player: QOLPlugin.3.cs imports Rewired beside NuclearOption.Networking and names the game's Player.
+// Stand-in for Rewired, the game's input library: qol only imports its namespaces, which exist through one type each.
 namespace Rewired
 {
-    internal class ReInput { }
+    // No Rewired.Player: QOLPlugin.3.cs imports Rewired beside NuclearOption.Networking and names the game's Player.
+    internal class Placeholder { }
 }
 
 namespace Rewired.Demos
 {
-    internal class DemoPlaceholder { }
+    internal class Placeholder { }
 }
