@@ -59,13 +59,14 @@ public static class MenuThemer
             text.color = QOLPlugin.primaryWhite;
         }
         // A button face is an image with its label below it; the menu background keeps its own colours.
-        Image[] images = canvas.GetComponentsInChildren<Image>(true);
-        foreach (Image image in images)
+        int images = 0;
+        foreach (Image image in canvas.GetComponentsInChildren<Image>(true))
         {
             if (image.gameObject.name == "Background")
                 continue;
             image.color = image.GetComponentInChildren<Text>(true) != null ? QOLPlugin.primaryGreen : QOLPlugin.secondaryWhite;
+            images++;
         }
-        logger.LogInfo($"[MenuThemer] Applied {kind} theme to {texts.Length} texts and {images.Length} images");
+        logger.LogInfo($"[MenuThemer] Applied {kind} theme to {texts.Length} texts and {images} images");
     }
 }
