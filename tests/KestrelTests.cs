@@ -109,7 +109,7 @@ namespace Tests
             Assert.Single(clones);
             Assert.Equal(new Vector3(100f, 50f, 0f), clones[0].transform.position);
             Shockwave shockwave = clones[0].GetComponentInChildren<Shockwave>();
-            Assert.Equal(42, shockwave.ownerID.Id);
+            Assert.Equal(42u, shockwave.ownerID.Id);
             Assert.Equal(0.0008f, shockwave.yield);
 
             Aircraft landed = MakeAircraft("kestrel");

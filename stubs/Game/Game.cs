@@ -5,7 +5,7 @@ using UnityEngine;
 
 public partial struct PersistentID
 {
-    public int Id;
+    public uint Id;
     public static PersistentID None => new PersistentID();
     public override string ToString() => Id.ToString();
 }
@@ -18,7 +18,7 @@ public partial class UnitDefinition : ScriptableObject
 
 public partial class AircraftDefinition : UnitDefinition { }
 
-public partial class Unit : MonoBehaviour
+public partial class Unit : Mirage.NetworkBehaviour
 {
     public UnitDefinition definition;
     public PersistentID persistentID;
@@ -152,7 +152,7 @@ public partial class Shockwave : MonoBehaviour
 
 namespace NuclearOption.Networking
 {
-    public partial class Player : MonoBehaviour
+    public partial class Player : Mirage.NetworkBehaviour
     {
         public float mapShownAfter = -1f;
 
