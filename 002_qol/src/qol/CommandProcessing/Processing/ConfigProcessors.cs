@@ -30,7 +30,7 @@ public class ThreadedProcessor
         Task<List<string>> split = Task.Run(() => ProcessingContext.CommandLines(text));
         while (!split.IsCompleted)
             yield return null;
-        IEnumerator run = context.Run(split.Result, "");
+        IEnumerator run = context.Run(split.Result, null);
         while (run.MoveNext())
             yield return run.Current;
     }

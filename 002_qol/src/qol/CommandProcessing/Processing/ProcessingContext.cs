@@ -44,7 +44,8 @@ public class ProcessingContext
     // Applies the lines in order on the main thread, which game objects require.
     internal IEnumerator Run(List<string> lines, string version)
     {
-        logger.LogInfo($"[Config] {modName} {version}: {lines.Count} command lines");
+        string label = $"{modName} {version}".Trim();
+        logger.LogInfo($"[Config] {label}: {lines.Count} command lines");
         for (int i = 0; i < lines.Count; i++)
         {
             processLine(lines[i]);
@@ -55,7 +56,7 @@ public class ProcessingContext
             }
         }
         ShowProgress(version, lines.Count, lines.Count);
-        logger.LogInfo($"[Config] {modName} {version}: done");
+        logger.LogInfo($"[Config] {label}: done");
     }
 
     private void ShowProgress(string version, int done, int total)
