@@ -44,7 +44,7 @@ public partial class UnitPart : MonoBehaviour { }
 public partial class AirCushion : MonoBehaviour { }
 
 // HUD, map, cameras, menus, graphics and game-side networking (members in Interface.cs).
-public partial class DynamicMap : MonoBehaviour { }
+public partial class DynamicMap : SceneSingleton<DynamicMap> { }
 public partial class MapToolTip : MonoBehaviour { }
 public partial class LevelInfo : MonoBehaviour { }
 public partial class HUDLaserGuidedState : MonoBehaviour { }
@@ -56,7 +56,7 @@ public partial class CameraSelectionState : MonoBehaviour { }
 public partial class CameraEncyclopediaState : MonoBehaviour { }
 public partial class CameraCockpitState : MonoBehaviour { }
 public partial class CameraChaseState : MonoBehaviour { }
-public partial class CombatHUD : MonoBehaviour { }
+public partial class CombatHUD : SceneSingleton<CombatHUD> { }
 public static partial class UnitConverter { }
 public partial class Altitude : MonoBehaviour { }
 public partial class HintsTipsDisplay : MonoBehaviour { }
@@ -64,7 +64,6 @@ public partial class JoinMenu : MonoBehaviour { }
 public partial class MainMenu : MonoBehaviour { }
 public partial class AircraftSelectionMenu : MonoBehaviour { }
 public partial class WeaponSelector : MonoBehaviour { }
-public partial class NewUnitPanel : MonoBehaviour { }
 public partial class NightVision : MonoBehaviour { }
 public partial class CloudLayer : MonoBehaviour { }
 public partial class LightAnimation : MonoBehaviour { }
@@ -75,9 +74,7 @@ public partial class Turbojet : MonoBehaviour { }
 public partial class RotorShaft : MonoBehaviour { }
 public partial class ControlSurface : MonoBehaviour { }
 public partial class GridLabels : MonoBehaviour { }
-public partial class UnitMapIcon : MonoBehaviour { }
-public partial class NetworkManagerNuclearOption : MonoBehaviour { }
-public partial class SteamLobby : MonoBehaviour { }
+public partial class UnitMapIcon : MapIcon { }
+public partial class NetworkManagerNuclearOption : SceneSingleton<NetworkManagerNuclearOption> { }
 public partial class HostOptions { }
 public partial class ModLoader : MonoBehaviour { }
-public partial class LiveryMetaData { }
