@@ -304,6 +304,13 @@ public class ControlInputs
     public float yaw, throttle;
 }
 
+public partial class UnitDefinition
+{
+    public Vector3 spawnOffset;
+}
+
+public class SwashRotor : MonoBehaviour { }
+
 public partial class RotorShaft
 {
     public Aircraft aircraft;
