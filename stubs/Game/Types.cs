@@ -3,17 +3,17 @@ using UnityEngine;
 
 // Weapons, missiles, spawning, loadouts, units and factions (members in Weapons.cs and Units.cs).
 public partial class Missile : Unit { }
-public partial class ARHSeeker : MonoBehaviour { }
-public partial class SARHSeeker : MonoBehaviour { }
+public partial class ARHSeeker : MissileSeeker { }
+public partial class SARHSeeker : MissileSeeker { }
 public partial class OpticalSeekerCruiseMissile : MonoBehaviour { }
 public partial class VLSBooster : MonoBehaviour { }
 public partial class RadarChaff : MonoBehaviour { }
-public static partial class Spawner { }
+public partial class Spawner : Mirage.NetworkBehaviour { }
 public partial class WeaponMount : ScriptableObject { }
 public partial class WeaponManager : MonoBehaviour { }
 public partial class WeaponInfo : ScriptableObject { }
-public partial class MissileDefinition : ScriptableObject { }
-public partial class Hardpoint : MonoBehaviour { }
+public partial class MissileDefinition : UnitDefinition { }
+public partial class Hardpoint { }
 public partial class HardpointSet { }
 public partial class WeaponStation : MonoBehaviour { }
 public partial class Gun : MonoBehaviour { }
@@ -22,11 +22,9 @@ public partial class Laser : MonoBehaviour { }
 public partial class LaserDesignator : MonoBehaviour { }
 public partial class Turret : MonoBehaviour { }
 public partial class FlareEjector : MonoBehaviour { }
-public partial class JammingPod : MonoBehaviour { }
+public partial class JammingPod : Weapon { }
 public partial class MountedCargo : MonoBehaviour { }
 public partial class Encyclopedia : ScriptableObject { }
-public partial class SavedLoadout { }
-public partial class Loadout { }
 public partial class ChargeIndicator : MonoBehaviour { }
 public partial class TargetCalc : MonoBehaviour { }
 public partial struct GlobalPosition { }
@@ -35,7 +33,6 @@ public partial class Building : Unit { }
 public partial class CombatAI : MonoBehaviour { }
 public partial class Airbase : MonoBehaviour { }
 public partial class UnitStorage : MonoBehaviour { }
-public enum KillType { }
 public static partial class KillTypeExtensions { }
 public partial class LandingCraftAI : MonoBehaviour { }
 public partial class GroundVehicle : Unit { }
