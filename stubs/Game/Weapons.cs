@@ -45,6 +45,8 @@ public partial class Missile
     }
 }
 
+// The seekers' shared state. Initialize and Seek are declared on each seeker: a patch on an inherited method would
+// patch the base one and reach both seekers.
 public partial class MissileSeeker : MonoBehaviour
 {
     protected Missile missile;
@@ -53,9 +55,7 @@ public partial class MissileSeeker : MonoBehaviour
     protected float loftAmount, terminalRange, maxLead, jamAccumulation;
     public int chaffEvents;
 
-    public void Initialize() => missile ??= GetComponentInParent<Missile>();
-
-    public void Seek()
+    protected void Track()
     {
         if (targetUnit != null) knownPos = targetUnit.GlobalPosition();
     }
@@ -63,6 +63,8 @@ public partial class MissileSeeker : MonoBehaviour
 
 public partial class ARHSeeker
 {
+    public void Initialize() => missile ??= GetComponentInParent<Missile>();
+    public void Seek() => Track();
     public void ARHSeeker_OnChaff(RadarChaff source) => chaffEvents++;
 }
 
@@ -70,6 +72,8 @@ public partial class SARHSeeker
 {
     public GlobalPosition sentPos;
 
+    public void Initialize() => missile ??= GetComponentInParent<Missile>();
+    public void Seek() => Track();
     public void SARHSeeker_OnChaff(RadarChaff source) => chaffEvents++;
     private void SendTargetInfo() => sentPos = knownPos;
 }
@@ -209,12 +213,19 @@ public partial class BulletSim
     {
         public Vector3 position, velocity, trace;
 
-        // One expression, so the IL has no Debug-only nop and instruction 217 is the same in every build.
+        // One expression, so Debug builds add no nop: 54 sub-steps, the last along velocity * 1f, whose constant
+        // is IL instruction 217 (a transpiler flips it).
         public void TrajectoryTrace(float dt) => trace =
-            Step(Step(Step(Step(Step(Step(Step(Step(Step(Step(position, velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt),
-                velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt);
+            S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(S(position, velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity, dt)
+            , velocity, dt), velocity, dt), velocity, dt), velocity, dt), velocity * 1f, dt);
 
-        static Vector3 Step(Vector3 p, Vector3 v, float dt) => p + v * dt;
+        static Vector3 S(Vector3 p, Vector3 v, float dt) => p + v * dt;
     }
 }
 
