@@ -355,5 +355,7 @@ public enum KillType { Shot, Missile, Bomb, Crash }
 
 public static partial class KillTypeExtensions
 {
-    public static string GetVerb(KillType killType, bool hasKiller) => hasKiller ? killType.ToString().ToLowerInvariant() + "ed" : "crashed";
+    static readonly string[] verbs = { "shot down", "hit", "bombed", "crashed into" };
+
+    public static string GetVerb(KillType killType, bool hasKiller) => hasKiller ? verbs[(int)killType] : "was lost";
 }
