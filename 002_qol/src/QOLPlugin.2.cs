@@ -7,8 +7,6 @@ using BepInEx;
 using Mirage;
 using Steamworks;
 using UnityEngine;
-using NuclearOption.AddressableScripts;
-using NuclearOption.MapCreator;
 using NuclearOption.SavedMission;
 using HarmonyLib;
 using NuclearOption.Networking;

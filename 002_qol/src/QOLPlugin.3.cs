@@ -2,7 +2,6 @@ using BepInEx;
 using HarmonyLib;
 using NuclearOption.Networking;
 using NuclearOption.Networking.Lobbies;
-using Rewired;
 using Steamworks;
 using System;
 using System.Collections;

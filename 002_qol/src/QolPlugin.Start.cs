@@ -27,7 +27,7 @@ public partial class QOLPlugin : BaseUnityPlugin
     public static bool notDedicatedServer = !Application.isBatchMode;
     public static bool multiThreadingEnabled = false;
     // Embedded images (qol.Resources.<name>) shown on the loading screen and the menu.
-    public static string[] backgroundNames = { "background1.png" };
+    public static string[] backgroundNames = { "bg1.png", "bg2.png" };
     public static Color primaryWhite = new Color(1f, 1f, 1f, 1f);
     public static Color primaryGreen = new Color(0.4f, 0.9f, 0.4f, 1f);
     public static Color secondaryWhite = new Color(0.7f, 0.7f, 0.7f, 1f);
@@ -79,6 +79,9 @@ public partial class QOLPlugin : BaseUnityPlugin
             action();
         }
     }
+
+    // ConfigLoadContext is private to QOLPlugin: this is how ConfigLoader.Process reaches its LoadConfig.
+    internal void LoadConfig(System.Reflection.Assembly assembly) => new ConfigLoadContext { plugin = this, assembly = assembly }.LoadConfig();
 
     // Rounds to the given step and shows only the decimals needed: 2.5 → "2.5", 1000 → "1000".
     public static string FormatWithSignificantDecimals(float value, float step) =>

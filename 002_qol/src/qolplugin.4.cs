@@ -7,6 +7,7 @@ using HarmonyLib;
 using System;
 using NuclearOption.SavedMission;
 using NuclearOption.Networking;
+using MapEditor;
 using Mirage.Serialization;
 using System.IO;
 using System.Linq;

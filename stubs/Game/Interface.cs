@@ -33,21 +33,6 @@ public partial class GameplayUI
     public void PauseGame() => gameplayCanvas.enabled = false;
 }
 
-public static partial class GameManager
-{
-    public static Rewired.Player playerInput;
-    public static DisconnectInfo disconnectReason;
-
-    public static void SetDisconnectReason(DisconnectInfo info) => disconnectReason = info;
-}
-
-public class DisconnectInfo
-{
-    public string message;
-
-    public DisconnectInfo(string message) => this.message = message;
-}
-
 public static class PlayerSettings
 {
     public enum UnitSystem { Metric, Imperial }
@@ -179,11 +164,6 @@ public class TooltipItem : MonoBehaviour
     public void Setup(Sprite icon, Color? color, string text, int? count) { }
 }
 
-public partial class GameAssets
-{
-    public Sprite hangarSprite_carrier;
-}
-
 public partial class HintsTipsDisplay
 {
     public TextAsset hintsCSV;
@@ -302,11 +282,6 @@ public partial class JetNozzle
 public class ControlInputs
 {
     public float yaw, throttle;
-}
-
-public partial class UnitDefinition
-{
-    public Vector3 spawnOffset;
 }
 
 public class SwashRotor : MonoBehaviour { }

@@ -1,11 +1,12 @@
-// Stand-in for Rewired, the game's input library: qol only imports its namespaces, which exist through one type each.
+// Stand-in for Rewired, the game's input library: the player input whose axes qol reads.
+using System.Collections.Generic;
+
 namespace Rewired
 {
-    // No Rewired.Player: QOLPlugin.3.cs imports Rewired beside NuclearOption.Networking and names the game's Player.
-    internal class Placeholder { }
-}
+    public class Player
+    {
+        public readonly Dictionary<string, float> axes = new Dictionary<string, float>();
 
-namespace Rewired.Demos
-{
-    internal class Placeholder { }
+        public float GetAxis(string actionName) => axes.TryGetValue(actionName, out float value) ? value : 0f;
+    }
 }

@@ -292,26 +292,3 @@ namespace NuclearOption.SavedMission
         public string DisplayName;
     }
 }
-
-// Two registries of one name: QOLPlugin.3.cs picks MapEditor's with an alias, qolplugin.4.cs sees the other.
-namespace NuclearOption.Networking
-{
-    public static class UnitRegistry
-    {
-        public static Dictionary<PersistentID, Unit> units = new Dictionary<PersistentID, Unit>();
-        static int nextIndex = 1;
-
-        public static PersistentID GetNextIndex() => new PersistentID { Id = nextIndex++ };
-        public static void RegisterUnit(Unit unit, PersistentID id) => units[id] = unit;
-        public static bool TryGetUnit(PersistentID id, out Unit unit) => units.TryGetValue(id, out unit);
-    }
-}
-
-namespace MapEditor
-{
-    public static class UnitRegistry
-    {
-        public static Dictionary<PersistentID, Unit> persistentUnitLookup => NuclearOption.Networking.UnitRegistry.units;
-        public static Dictionary<string, Unit> customIDLookup = new Dictionary<string, Unit>();
-    }
-}
