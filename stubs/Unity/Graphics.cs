@@ -82,6 +82,8 @@ namespace UnityEngine
 
     public class Mesh : Object { }
 
+    public class AudioClip : Object { }
+
     public class MeshFilter : Component
     {
         public Mesh mesh;
