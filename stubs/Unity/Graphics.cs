@@ -1,6 +1,7 @@
 // Stand-in for Unity's graphics, asset and physics types (QualitySettings, textures, materials, renderers, camera, particles, colliders, URP volumes): state only, no rendering.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace UnityEngine
@@ -83,6 +84,28 @@ namespace UnityEngine
     public class Mesh : Object { }
 
     public class AudioClip : Object { }
+
+    // A stand-in bundle file lists its assets' names, one a line; loading them yields the live objects of those names.
+    public class AssetBundle : Object
+    {
+        private string[] names;
+        private readonly List<Object> loaded = new List<Object>();
+
+        public static AssetBundle LoadFromFile(string path) => File.Exists(path) ? new AssetBundle { names = File.ReadAllLines(path) } : null;
+
+        public T[] LoadAllAssets<T>() where T : Object
+        {
+            T[] found = live.OfType<T>().Where(o => !(o is AssetBundle) && names.Contains(o.name)).ToArray();
+            loaded.AddRange(found);
+            return found;
+        }
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects) foreach (Object o in loaded) Destroy(o);
+            Destroy(this);
+        }
+    }
 
     public class MeshFilter : Component
     {

@@ -98,6 +98,8 @@ namespace TMPro
         public string text = "";
     }
 
+    public class TextMeshProUGUI : TMP_Text { }
+
     public class TMP_Dropdown : Behaviour
     {
         public RectTransform template;
