@@ -22,13 +22,10 @@ namespace UnityEngine
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) => level = Mathf.Clamp(index, 0, names.Length - 1);
     }
 
-    public class Texture : Object
+    public class Texture2D : Object
     {
         public int width, height;
-    }
 
-    public class Texture2D : Texture
-    {
         public Texture2D(int width, int height) { this.width = width; this.height = height; }
     }
 
