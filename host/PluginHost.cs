@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Host
 {
@@ -16,7 +17,7 @@ namespace Host
     public static class PluginHost
     {
         public const string MainMenuScene = "MainMenu";
-        public static readonly string[] DefaultPlugins = { "blueprinter.kestrel.dll" };
+        public static readonly string[] DefaultPlugins = { "blueprinter.kestrel.dll", "qol.dll" };
 
         public static List<BaseUnityPlugin> StartPlugins(IEnumerable<string> assemblyPaths)
         {
@@ -32,6 +33,10 @@ namespace Host
                     plugins.Add((BaseUnityPlugin)holder.AddComponent(type));
                 }
             }
+            // The game's loading screen, which stays up while the plug-ins start (qol dresses it on a client).
+            var loadingScreen = new GameObject("LoadingScreen", typeof(Canvas), typeof(LoadingScreen));
+            new GameObject("background", typeof(Image), typeof(AspectRatioFitter)).transform.SetParent(loadingScreen.transform, false);
+            UnityEngine.Object.DontDestroyOnLoad(loadingScreen);
             PlayerLoop.LoadScene(MainMenuScene);
             return plugins;
         }

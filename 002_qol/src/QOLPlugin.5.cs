@@ -211,16 +211,15 @@ public partial class QOLPlugin : BaseUnityPlugin
         /// </summary>
         [HarmonyPatch("JammingDistortion")]
         [HarmonyPrefix]
-        static void JammingDistortion_Prefix(HUDUnitMarker __instance, float jammingStrength, ref bool __runOriginal)
+        static bool JammingDistortion_Prefix(HUDUnitMarker __instance, float jammingStrength)
         {
             var hiddenField = typeof(HUDUnitMarker).GetField("hidden", 
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             var hidden = (bool)hiddenField.GetValue(__instance);
             if (hidden)
             {
-                // A hidden marker returns before __runOriginal is cleared, so the game's own
-                // JammingDistortion still runs for it.
-                return;
+                // A hidden marker returns true, so the game's own JammingDistortion still runs for it.
+                return true;
             }
 
             // Only a blue channel under 0.05 counts as jammed. For example, jammingStrength 0.25
@@ -233,7 +232,7 @@ public partial class QOLPlugin : BaseUnityPlugin
             }
             
             // Don't run the original method that causes unwanted wobbling
-            __runOriginal = false;
+            return false;
         }
     }
 
@@ -254,7 +253,7 @@ public partial class QOLPlugin : BaseUnityPlugin
 
         [HarmonyPatch("JammingDistortion")]
         [HarmonyPrefix]
-        static void JammingDistortion_Prefix(UnitMapIcon __instance, float jammingStrength, ref bool __runOriginal)
+        static bool JammingDistortion_Prefix(UnitMapIcon __instance, float jammingStrength)
         {
             // This follows the same rule as the HUD marker: strength 0.3 gives alpha 0.4, and
             // anything from 0.495 up is held at 0.01. There is no hidden check here, so the
@@ -266,7 +265,7 @@ public partial class QOLPlugin : BaseUnityPlugin
             }
 
             // Don't run the original method that causes unwanted wobbling
-            __runOriginal = false;
+            return false;
         }
     }
 

@@ -41,7 +41,7 @@ namespace BepInEx.Configuration
             if (saved.TryGetValue((section, key), out string text))
             {
                 try { entry.Value = (T)ConvertFromString(text, typeof(T)); }
-                catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException || e is IndexOutOfRangeException) { }
             }
             entries.Add(entry);
             Save();
@@ -51,8 +51,17 @@ namespace BepInEx.Configuration
         internal static object ConvertFromString(string text, Type type)
         {
             if (type.IsEnum) return Enum.Parse(type, text, true);
+            if (type == typeof(UnityEngine.Vector4))
+            {
+                float[] f = text.Split(',').Select(p => float.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                return new UnityEngine.Vector4(f[0], f[1], f[2], f[3]);
+            }
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
+
+        private static string ConvertToString(object value) => value is UnityEngine.Vector4 v
+            ? string.Join(", ", new[] { v.x, v.y, v.z, v.w }.Select(f => f.ToString(CultureInfo.InvariantCulture)))
+            : Convert.ToString(value, CultureInfo.InvariantCulture);
 
         public void Save()
         {
@@ -63,7 +72,7 @@ namespace BepInEx.Configuration
                 foreach (ConfigEntryBase e in group)
                 {
                     if (!string.IsNullOrEmpty(e.Description)) sb.Append("## ").AppendLine(e.Description);
-                    sb.Append(e.Key).Append(" = ").AppendLine(Convert.ToString(e.BoxedValue, CultureInfo.InvariantCulture)).AppendLine();
+                    sb.Append(e.Key).Append(" = ").AppendLine(ConvertToString(e.BoxedValue)).AppendLine();
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));

@@ -52,13 +52,10 @@ public static partial class UnitConverter
     public static string ClimbRateReading(float speed) => Metric ? $"{speed:F0}m/s" : $"{speed * 196.85f:F0}fpm";
 }
 
-public static class ColorExtensions
+// The loading screen's backgrounds are its first declared instance field.
+public class LoadingScreen : MonoBehaviour
 {
-    public static Color WithAlpha(this Color color, float alpha)
-    {
-        color.a = alpha;
-        return color;
-    }
+    private Sprite[] backgrounds = new Sprite[0];
 }
 
 public partial class CombatHUD
@@ -292,6 +289,13 @@ public partial class RotorShaft
     public bool unfolded;
 
     private void RotorShaft_OnSpawnedInPosition() => unfolded = true;
+
+    private class RotorHinge { }
+}
+
+public partial class MapToolTip
+{
+    private Image line1, icon;
 }
 
 public partial class ControlSurface
@@ -339,7 +343,10 @@ namespace NuclearOption.Networking
 
 namespace NuclearOption.Networking.Lobbies
 {
-    public partial class SteamLobby : MonoBehaviour { }
+    public partial class SteamLobby : MonoBehaviour
+    {
+        public Steamworks.CSteamID currentLobbyID;
+    }
 }
 
 namespace NuclearOption.MissionEditorScripts.Buttons
@@ -359,7 +366,7 @@ namespace MapEditor
     {
         public static readonly Dictionary<PersistentID, Unit> persistentUnitLookup = new Dictionary<PersistentID, Unit>();
         public static readonly Dictionary<string, Unit> customIDLookup = new Dictionary<string, Unit>();
-        private static int lastIndex;
+        private static uint lastIndex;
 
         public static void RegisterUnit(Unit unit, PersistentID id) => persistentUnitLookup[id] = unit;
 

@@ -9,6 +9,7 @@ namespace Mirage
     public interface INetworkPlayer
     {
         NetworkIdentity Identity { get; }
+        void Disconnect();
     }
 
     public class NetworkIdentity : MonoBehaviour

@@ -11,7 +11,7 @@ public partial struct PersistentID
     public static bool operator ==(PersistentID a, PersistentID b) => a.Id == b.Id;
     public static bool operator !=(PersistentID a, PersistentID b) => a.Id != b.Id;
     public override bool Equals(object o) => o is PersistentID p && p.Id == Id;
-    public override int GetHashCode() => Id;
+    public override int GetHashCode() => (int)Id;
 }
 
 public partial class UnitDefinition

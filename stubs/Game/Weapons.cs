@@ -130,6 +130,7 @@ public partial class Spawner
 public partial class WeaponMount
 {
     public string mountName;
+    public string description;
     public GameObject prefab;
     public WeaponInfo info;
 }

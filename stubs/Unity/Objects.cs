@@ -309,7 +309,14 @@ namespace UnityEngine
                 MethodInfo m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly,
                     null, Type.EmptyTypes, null);
                 if (m == null) continue;
-                object result = m.Invoke(c, null);
+                object result;
+                // As in Unity, an exception in a message is logged and the caller goes on.
+                try { result = m.Invoke(c, null); }
+                catch (TargetInvocationException e)
+                {
+                    Debug.LogException(e.InnerException);
+                    return;
+                }
                 if (result is IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
                 return;
             }

@@ -17,6 +17,7 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
+        public static int renderedFrameCount => frameCount;
         public static float timeSinceLevelLoad => time - PlayerLoop.levelLoadTime;
     }
 
@@ -53,7 +54,16 @@ namespace UnityEngine
             {
                 if (owner == null) { done = true; return; }
                 IEnumerator top = stack.Peek();
-                if (!top.MoveNext())
+                bool more;
+                // As in Unity, an exception ends the coroutine and is logged; the player loop goes on.
+                try { more = top.MoveNext(); }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                    done = true;
+                    return;
+                }
+                if (!more)
                 {
                     stack.Pop();
                     if (stack.Count == 0) done = true;
@@ -138,6 +148,10 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.live.OfType<T>().ToArray();
+
+        // A loaded object named after the resource's file name; null when none is loaded.
+        public static T GetBuiltinResource<T>(string path) where T : Object =>
+            Object.live.OfType<T>().FirstOrDefault(o => o.name == System.IO.Path.GetFileNameWithoutExtension(path));
     }
 
     public static class Application
@@ -152,6 +166,7 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
         public static void LogError(object message) => Console.WriteLine(message);
+        public static void LogException(Exception exception) => Console.WriteLine(exception);
     }
 
     public class ScriptableObject : Object
@@ -162,6 +177,9 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public void MovePosition(Vector3 position) => transform.position = position;
+        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
     }
 }
 

@@ -1,4 +1,5 @@
 using BepInEx.Logging;
+using NuclearOption.Networking.Lobbies;
 using Steamworks;
 using UnityEngine;
 namespace qol.Multiplayer;

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using NuclearOption.SavedMission;
 using UnityEngine;
 using qol.CommandProcessing.Core;
 using qol.FieldModification.Processors;

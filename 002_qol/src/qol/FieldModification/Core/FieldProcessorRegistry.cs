@@ -26,5 +26,5 @@ public class FieldProcessorRegistry
             .Process(target, field, value, this);
 
     public static FieldInfo FieldOf(object target, string field) =>
-        target == null ? null : ReflectionHelpers.GetField(target.GetType(), field);
+        target == null ? null : ReflectionHelpers.GetField(target.GetType(), field, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
 }
