@@ -1,0 +1,262 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HarmonyLib;
+using Host;
+using qol;
+using qol.CommandProcessing.Processing;
+using qol.PatchConfig;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Plugins")]
+    public class QolStartTests
+    {
+        private const BindingFlags Statics = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        private static readonly string[] ThirdPerson = { "MinimapMaxHUDPatch", "MinimapMinHUDPatch", "ThirdPersonHUDPatch_Orbit", "ThirdPersonHUDPatch_Chase" };
+
+        // Q21–Q53's patch classes, applied with the config at its defaults.
+        private static readonly string[] Applied = ("VLSBoosterPatch MissileTangiblePatch ARHSeeker_StopImmediatelyTurning_Patch ARHLoftReduction " +
+            "SARHSeekerImprovements ARHSeekerImprovements SARHChaffEffectivenessPatch ARHChaffEffectivenessPatch OpticalSeekerCruiseMissile_Patch " +
+            "SpawnVehicleParamsPatch MissileSpawnPatch MissionEditor_SpawnUnitPreview_VisibilityFix_Patch EncyclopediaPatch " +
+            "SavedLoadout_CreateLoadout_Patch Aircraft_Loadout_Trace_Patch MountSpawnChecker MountedCargo_RailPatch HardpointSpawnPatch " +
+            "FlareEjectorAttachPatch BeefierBuildings NoSortAirbases NoSortDepots ReconBonusPatch JammingBonusPatch ResupplyBonusPatch " +
+            "GroundVehicle_IRSource Ship_IRSource GroundVehicle_SlingloadFire_Patch JammingPod_FixedUpdate_Patch TurretTargetFilterPatch2 " +
+            "GunPatchForRailcannon PowerPatchForRailcannon LaserTargetingPatch BulletSim_Patch RotorShaftPatche KillTypeExtensionsPatch " +
+            "ShipNamePatch Unit_ReportKilled_Patch LaserGuidedWeaponPatch HUDLaserGuidedState_DisplayText_Patch HUDUnitMarker_Patches " +
+            "UnitMapIcon_Patches SimpleDualPipPatch HUDTurretCrosshair_Refresh_Patch DynamicMapPatches GridLabelsPatches " +
+            "HintsTipsDisplayPatches LevelInfoBloomPatch MoonBreaker NavLightsPatch2 LightAnimation_Patch VaporEmitter_SmoothAlpha " +
+            "DamageParticles_SlowUpdate_Patch JetNozzleBlendShapes CanardTest AircraftOnStartClient YieldReadingPatch UnitConverter_Patches " +
+            "VersionGetterPatch AlwaysShowVersionTagPatch ReadLiveryMetaNamePatch EjectionSequenceMoveNextPatch").Split(' ');
+
+        // JOBS.md's "Disabled by Prepare", then the classes off at the defaults (thirdPersonHUD, trailer mode).
+        private static readonly string[] NotApplied = ("ClusterMissileWarheadPatch MissileDelayedDestroyPatch Missile_MissedTarget_Patch " +
+            "OpticalSeekerCruiseMissile_PreTerminalMode_Patch ValidateModdedPlayersPatch ModHandshakePatch HostHandshakePatch " +
+            "UnitPart_Detached_Patch UnitPersistentIDPatch SpawnDebugPatch UnitDebugPatch UnitRegistryDebugPatch LaserArcFixPatch " +
+            "HUDLaserGuidedState_UpdateWeaponDisplay_Patch GroundVehicleSkillPatch LandingCraftAI_Fix_Patch CloudLayer_Start_Patch " +
+            "NightVisionPatch UnitRegistrationFix UnitRegistrationFix3 UnitRegistrationFix5 UnitRegistrationFix2 UnitRegistrationFix4 " +
+            "UnitRegistrationFix6 MissileRegistrationFix PilotHealthPatch PilotOnStartClient PilotOnStartServer KillFeedLogger " +
+            "RankThresholdPatch CameraStatePatches Altitude_Patches MountedCargo_OnPartDetached_Patch Encyclopedia_AfterLoad_Diagnostics " +
+            "SavedLoadout_CreateLoadout_Diagnostics Aircraft_Loadout_Diagnostics Aircraft_Awake_RuntimeDiagnostics " +
+            "MainMenu_Start_ModdedDiagnostics ShockwaveEffectsPatch ShockwaveDistortionFadeout Turbojet_SplitThrottle_Patch " +
+            "ParasiticLossPatch RotorShaft_Awake_Patch MapToolTip_AircraftLinesPatch TargetLeadTimePatch Turret_AimTurret_Patch " +
+            "ExtendedShipTypesPatch CombatAI_InterceptViability_Patch GunMountSpawnPatch HardpointPatches LaserDesignatorPatch " +
+            "TurretTargetFilterPatch NoJoinMenuOnStartPatch " + string.Join(" ", ThirdPerson)).Split(' ');
+
+        private readonly PluginsFixture fixture;
+
+        public QolStartTests(PluginsFixture fixture) { this.fixture = fixture; }
+
+        private QOLPlugin Plugin => fixture.Plugins.OfType<QOLPlugin>().Single();
+
+        private static Type Inner(string name) => typeof(QOLPlugin).Assembly.GetTypes().Single(t => t.Name == name);
+
+        // An inactive holder: no Awake (which would patch again), and coroutines it starts stop at their first yield.
+        private static QOLPlugin Fresh()
+        {
+            var holder = new GameObject("fresh qol");
+            holder.SetActive(false);
+            return holder.AddComponent<QOLPlugin>();
+        }
+
+        private static IEnumerable<MethodBase> OwnedBy(string owner) =>
+            Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(owner));
+
+        private static ConfigEntry<T> Entry<T>(string name) => (ConfigEntry<T>)typeof(QOLPlugin).GetField(name, Statics).GetValue(null);
+
+        [Fact]
+        public void Q1_StartLogsAndWritesEveryBoundEntryToTheCfg()
+        {
+            Assert.Equal(new[] { "Initializing", "Loading client version" },
+                fixture.Log.Where(e => e.Source.SourceName == "qol").Take(2).Select(e => e.Data.ToString()));
+
+            string section = "";
+            var saved = new HashSet<string>();
+            foreach (string line in File.ReadAllLines(Plugin.Config.ConfigFilePath))
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                else if (line.Contains(" = ")) saved.Add(section + "/" + line.Substring(0, line.IndexOf(" = ")));
+
+            ConfigEntryBase[] own = typeof(QOLPlugin).GetFields(Statics).Select(f => f.GetValue(null)).OfType<ConfigEntryBase>().ToArray();
+            Assert.Equal(12, own.Length);
+            Type[] types = typeof(QOLPlugin).Assembly.GetTypes();
+            IEnumerable<string> bound = own.Select(e => e.Section + "/" + e.Key)
+                .Concat(types.Select(t => t.GetCustomAttribute<PatchConfigAttribute>()).Where(a => a != null).Select(a => a.Category + "/" + a.Key))
+                .Concat(types.SelectMany(t => t.GetFields(Statics).Select(f => f.GetCustomAttribute<PatchValueAttribute>())
+                    .Where(v => v != null).Select(v => (t.GetCustomAttribute<PatchConfigAttribute>()?.Category ?? t.Name) + "/" + v.Key)));
+            Assert.Empty(bound.Except(saved));
+        }
+
+        [Theory]
+        [InlineData(false, 1)]
+        [InlineData(true, 5)]
+        public void Q1_DelayedStartYieldsOnlyOnAClient(bool client, int moveNextCalls)
+        {
+            bool was = QOLPlugin.notDedicatedServer;
+            QOLPlugin fresh = Fresh();
+            int loads = fixture.Count(LogLevel.Info, "Starting load process coroutine");
+            try
+            {
+                QOLPlugin.notDedicatedServer = client;
+                var routine = Traverse.Create(fresh).Method("DelayedStart").GetValue<IEnumerator>();
+                int calls = 1;
+                while (routine.MoveNext()) calls++;
+                Assert.Equal(moveNextCalls, calls);
+                Assert.NotNull(Traverse.Create(fresh).Field("_commandDispatcher").GetValue());
+                // The server processes the command config at once; a client leaves it to a later frame.
+                Assert.Equal(client ? 0 : 1, fixture.Count(LogLevel.Info, "Starting load process coroutine") - loads);
+            }
+            finally
+            {
+                QOLPlugin.notDedicatedServer = was;
+                UnityEngine.Object.Destroy(fresh.gameObject);
+            }
+        }
+
+        [Fact]
+        public void Q2_PatchSwitchesAndValuesFollowTheCfg()
+        {
+            string path = Path.GetTempFileName();
+            var h = new Harmony("test.q2");
+            try
+            {
+                PatchConfigRegistry.Initialize(new ConfigFile(path));
+                Assert.False(PatchConfigRegistry.IsEnabled(Inner("MinimapMaxHUDPatch")));
+                Assert.True(PatchConfigRegistry.IsEnabled(Inner("ShipNamePatch")));
+
+                File.WriteAllText(path, "[Misc]\nthirdPersonHUD = true\n[Text]\nshipNames = false\n[Technical]\nleadPipSize = 20\n");
+                PatchConfigRegistry.Initialize(new ConfigFile(path));
+                foreach (string name in ThirdPerson.Append("ShipNamePatch"))
+                    h.CreateClassProcessor(Inner(name)).Patch();
+                Assert.Equal(new[] { "EnterState", "EnterState", "Maximize", "Minimize" }, OwnedBy("test.q2").Select(m => m.Name).OrderBy(n => n));
+                Assert.Equal(20f, (float)Inner("SimpleDualPipPatch").GetField("LeadPipSize").GetValue(null));
+            }
+            finally
+            {
+                h.UnpatchAll("test.q2");
+                PatchConfigRegistry.Initialize(Plugin.Config);
+                File.Delete(path);
+            }
+            Assert.Equal(15f, (float)Inner("SimpleDualPipPatch").GetField("LeadPipSize").GetValue(null));
+        }
+
+        [Theory]
+        [InlineData("veryhigh", ShadowResolution.VeryHigh)]
+        [InlineData("bogus", ShadowResolution.Low)]
+        public void Q7_GraphicsConfigIsApplied(string shadows, ShadowResolution expected)
+        {
+            var level = Entry<int>("config_qualityLevel");
+            var resolution = Entry<string>("config_shadowResolution");
+            var distance = Entry<float>("config_shadowDistance");
+            var trees = Entry<float>("config_terrainTreeDistance");
+            var crossFade = Entry<bool>("config_LODcrossFade");
+            var was = (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value);
+            var quality = (QualitySettings.GetQualityLevel(), QualitySettings.shadowResolution, QualitySettings.shadowDistance,
+                QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade);
+            try
+            {
+                (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value) = (2, shadows, 150f, 500f, true);
+                QualitySettings.SetQualityLevel(0);
+                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade)
+                    = (ShadowResolution.Medium, 1f, 1f, false);
+                Traverse.Create(Plugin).Method("LoadGraphicsConfig").GetValue();
+                Assert.Equal(2, QualitySettings.GetQualityLevel());
+                Assert.Equal(expected, QualitySettings.shadowResolution);
+                Assert.Equal((150f, 500f, true), (QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade));
+            }
+            finally
+            {
+                (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value) = was;
+                QualitySettings.SetQualityLevel(quality.Item1);
+                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade)
+                    = (quality.Item2, quality.Item3, quality.Item4, quality.Item5);
+            }
+        }
+
+        [Fact]
+        public void Q8_TrailerModeRaisesQualityAndHidesAnEarlyJoinMenu()
+        {
+            var quality = (QualitySettings.GetQualityLevel(), QualitySettings.shadowResolution, QualitySettings.shadowDistance,
+                QualitySettings.lodBias, Application.targetFrameRate);
+            var h = new Harmony("test.q8");
+            GameObject early = null, late = null;
+            try
+            {
+                QOLPlugin.isTrailer = true;
+                h.CreateClassProcessor(Inner("NoJoinMenuOnStartPatch")).Patch();
+                QualitySettings.SetQualityLevel(0);
+                PlayerLoop.LoadScene(PluginHost.MainMenuScene);
+                Assert.Equal((5, 60), (QualitySettings.GetQualityLevel(), Application.targetFrameRate));
+
+                PlayerLoop.Run(3f);
+                Assert.Equal((ShadowResolution.VeryHigh, 1000f, 4f), (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.lodBias));
+                early = new GameObject("join early").AddComponent<JoinMenu>().gameObject;
+                PlayerLoop.Run(3f);
+                late = new GameObject("join late").AddComponent<JoinMenu>().gameObject;
+                Assert.False(early.activeSelf);
+                Assert.True(late.activeSelf);
+            }
+            finally
+            {
+                QOLPlugin.isTrailer = false;
+                h.UnpatchAll("test.q8");
+                UnityEngine.Object.Destroy(early);
+                UnityEngine.Object.Destroy(late);
+                QualitySettings.SetQualityLevel(quality.Item1);
+                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.lodBias, Application.targetFrameRate)
+                    = (quality.Item2, quality.Item3, quality.Item4, quality.Item5);
+            }
+        }
+
+        [Fact]
+        public void Q11_ResourceHashIsTheQolAssemblys()
+        {
+            string hash = QOLPlugin.GetResourceHash();
+            Assert.NotNull(hash);
+            Assert.Equal(ConfigLoader.GetResourceHash(typeof(QOLPlugin).Assembly), hash);
+            Assert.Equal(hash, QOLPlugin.GetResourceHash());
+        }
+
+        [Fact]
+        public void Q12_FieldProcessorRegistryIsMadeOnce()
+        {
+            QOLPlugin fresh = Fresh();
+            int lines = fixture.Count(LogLevel.Debug, "Initialized 14 field processors");
+            try
+            {
+                var registry = fresh.FieldProcessorRegistry;
+                Assert.Equal(14, registry.Count);
+                Assert.Same(registry, fresh.FieldProcessorRegistry);
+                Assert.Equal(lines + 1, fixture.Count(LogLevel.Debug, "Initialized 14 field processors"));
+            }
+            finally { UnityEngine.Object.Destroy(fresh.gameObject); }
+        }
+
+        [Fact]
+        public void Issue7_PatchAllAppliesEveryEnabledClassAndNoOther()
+        {
+            Dictionary<Type, string> listed = Applied.Concat(NotApplied).ToDictionary(Inner, n => n);
+            var patched = new HashSet<string>();
+            foreach (MethodBase method in Harmony.GetAllPatchedMethods())
+            {
+                HarmonyLib.Patches info = Harmony.GetPatchInfo(method);
+                foreach (Patch patch in info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers)
+                             .Where(p => p.owner == "com.fennoro.qol"))
+                    // The nearest listed class counts: JetNozzleBlendShapes sits inside disabled Turbojet_SplitThrottle_Patch.
+                    for (Type t = patch.PatchMethod.DeclaringType; t != null; t = t.DeclaringType)
+                        if (listed.TryGetValue(t, out string name)) { patched.Add(name); break; }
+            }
+            Assert.Equal(62, Applied.Length);
+            Assert.Equal(57, NotApplied.Length);
+            Assert.Empty(Applied.Except(patched));
+            Assert.Empty(NotApplied.Intersect(patched));
+            Assert.Equal(0, fixture.Count(LogLevel.Error, "Patching exception"));
+        }
+    }
+}
