@@ -58,7 +58,7 @@ namespace Tests
 
         private static Type Inner(string name) => typeof(QOLPlugin).Assembly.GetTypes().Single(t => t.Name == name);
 
-        // An inactive holder: no Awake (which would patch again), and coroutines it starts stop at their first yield.
+        // Inactive: no Awake (it would patch again); its coroutines stop at their first yield.
         private static QOLPlugin Fresh()
         {
             var holder = new GameObject("fresh qol");
@@ -69,10 +69,23 @@ namespace Tests
         private static IEnumerable<MethodBase> OwnedBy(string owner) =>
             Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(owner));
 
+        // Returns what puts the process-wide quality settings back.
+        private static Action SaveQuality()
+        {
+            var q = (QualitySettings.GetQualityLevel(), QualitySettings.shadowResolution, QualitySettings.shadowDistance,
+                QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade, QualitySettings.lodBias, Application.targetFrameRate);
+            return () =>
+            {
+                QualitySettings.SetQualityLevel(q.Item1);
+                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance,
+                    QualitySettings.enableLODCrossFade, QualitySettings.lodBias, Application.targetFrameRate) = (q.Item2, q.Item3, q.Item4, q.Item5, q.Item6, q.Item7);
+            };
+        }
+
         private static ConfigEntry<T> Entry<T>(string name) => (ConfigEntry<T>)typeof(QOLPlugin).GetField(name, Statics).GetValue(null);
 
         [Fact]
-        public void Q1_StartLogsAndWritesEveryBoundEntryToTheCfg()
+        public void Q1_StartLogsAndCfgHoldsEveryBoundEntry()
         {
             Assert.Equal(new[] { "Initializing", "Loading client version" },
                 fixture.Log.Where(e => e.Source.SourceName == "qol").Take(2).Select(e => e.Data.ToString()));
@@ -157,8 +170,7 @@ namespace Tests
             var trees = Entry<float>("config_terrainTreeDistance");
             var crossFade = Entry<bool>("config_LODcrossFade");
             var was = (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value);
-            var quality = (QualitySettings.GetQualityLevel(), QualitySettings.shadowResolution, QualitySettings.shadowDistance,
-                QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade);
+            Action restore = SaveQuality();
             try
             {
                 (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value) = (2, shadows, 150f, 500f, true);
@@ -173,17 +185,14 @@ namespace Tests
             finally
             {
                 (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value) = was;
-                QualitySettings.SetQualityLevel(quality.Item1);
-                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade)
-                    = (quality.Item2, quality.Item3, quality.Item4, quality.Item5);
+                restore();
             }
         }
 
         [Fact]
-        public void Q8_TrailerModeRaisesQualityAndHidesAnEarlyJoinMenu()
+        public void Q8_TrailerModeQualityAndEarlyJoinMenuHidden()
         {
-            var quality = (QualitySettings.GetQualityLevel(), QualitySettings.shadowResolution, QualitySettings.shadowDistance,
-                QualitySettings.lodBias, Application.targetFrameRate);
+            Action restore = SaveQuality();
             var h = new Harmony("test.q8");
             GameObject early = null, late = null;
             try
@@ -208,9 +217,7 @@ namespace Tests
                 h.UnpatchAll("test.q8");
                 UnityEngine.Object.Destroy(early);
                 UnityEngine.Object.Destroy(late);
-                QualitySettings.SetQualityLevel(quality.Item1);
-                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.lodBias, Application.targetFrameRate)
-                    = (quality.Item2, quality.Item3, quality.Item4, quality.Item5);
+                restore();
             }
         }
 
@@ -252,8 +259,7 @@ namespace Tests
                     for (Type t = patch.PatchMethod.DeclaringType; t != null; t = t.DeclaringType)
                         if (listed.TryGetValue(t, out string name)) { patched.Add(name); break; }
             }
-            Assert.Equal(62, Applied.Length);
-            Assert.Equal(57, NotApplied.Length);
+            Assert.Equal((62, 57), (Applied.Length, NotApplied.Length));
             Assert.Empty(Applied.Except(patched));
             Assert.Empty(NotApplied.Intersect(patched));
             Assert.Equal(0, fixture.Count(LogLevel.Error, "Patching exception"));
