@@ -70,18 +70,22 @@ namespace Tests
         [Fact]
         public void Q21_VlsBoostersByMissileAndOwner()
         {
-            VLSBooster Booster(string owner)
+            VLSBooster Booster(string name, string owner)
             {
-                var missile = Make<Missile>("AShM1");
-                missile.owner = Make<Ship>(owner);
+                var missile = Make<Missile>(name);
+                missile.owner = owner == null ? null : Make<Ship>(owner);
                 var booster = Make<VLSBooster>("vls", missile.transform);
                 F(booster, "missile").SetValue(missile);
                 Call(booster, "VLSBooster_OnInitialize");
                 return booster;
             }
-            VLSBooster ship = Booster("Destroyer1"), helo = Booster("UtilityHelo1");
-            Assert.Equal((1, 0), (ship.initializations, ship.activations));
-            Assert.Equal((0, 1), (helo.initializations, helo.activations));
+            VLSBooster destroyer = Booster("AShM1", "Destroyer1");
+            Assert.Equal((1, 0), (destroyer.initializations, destroyer.activations));
+            foreach ((string name, string owner) in new[] { ("AShM1", "UtilityHelo1"), ("P_HAsM1", "Destroyer1"), ("AShM1(Clone)", "Destroyer1"), ("AShM1", null) })
+            {
+                VLSBooster b = Booster(name, owner);
+                Assert.Equal((0, 1), (b.initializations, b.activations));
+            }
 
             var clone = Make<Missile>("AShM1(Clone)");
             clone.unitName = "AShM1(Clone) ";
@@ -89,11 +93,12 @@ namespace Tests
             Assert.Equal(("AShM1", "AShM1"), (clone.name, clone.unitName));
 
             // While the motor is still in its delay, MotorThrust activates the child boosters once.
-            F(F(ship.GetComponentInParent<Missile>(), "motor").GetValue(), "delayTimer").SetValue(1f);
-            ship.GetComponentInParent<Missile>().MotorThrust();
-            ship.GetComponentInParent<Missile>().MotorThrust();
-            Assert.Equal(1, ship.activations);
-            Assert.True(F(ship, "activated").GetValue<bool>());
+            var missile = destroyer.GetComponentInParent<Missile>();
+            F(F(missile, "motor").GetValue(), "delayTimer").SetValue(1f);
+            missile.MotorThrust();
+            missile.MotorThrust();
+            Assert.Equal(1, destroyer.activations);
+            Assert.True(F(destroyer, "activated").GetValue<bool>());
         }
 
         [Fact]
@@ -189,6 +194,15 @@ namespace Tests
             Assert.Equal(Vector3.one, m.GetComponent<Rigidbody>().velocity);
             Assert.Equal(1u, m.Identity.NetId);
             Assert.Equal(1u, F(objects, "lastNetId").GetValue<uint>());
+
+            var tank = Make<GroundVehicle>("tank");
+            tank.gameObject.AddComponent<Rigidbody>();
+            tank.definition = So<UnitDefinition>("tank");
+            tank.definition.unitName = "Tank";
+            GroundVehicle v = spawner.SpawnVehicle(tank.gameObject, new GlobalPosition(5, 0, 0), Quaternion.identity, Vector3.zero, null, "t1", 0.7f, true, null);
+            made.Add(v.gameObject);
+            Assert.Equal((new Vector3(5, 0, 0), "Tank", "t1", 0.7f, true, 2u), (v.transform.position, v.unitName, v.NetworkUniqueName, v.skill, v.holdPosition, v.Identity.NetId));
+            Assert.Same(v.GetComponent<Rigidbody>(), v.rb);
         }
 
         [Fact]
@@ -238,7 +252,7 @@ namespace Tests
 
             LoadoutRemapConfigs.Remaps[("Fighter1", 0, "AAM1")] = null;
             try { Assert.Equal(new[] { null, null, gun }, saved.CreateLoadout(manager).weapons); }
-            finally { LoadoutRemapConfigs.Remaps.Clear(); }
+            finally { LoadoutRemapConfigs.Remaps.Remove(("Fighter1", 0, "AAM1")); }
             Assert.Equal(new WeaponMount[] { null, null, null }, saved.CreateLoadout(null).weapons);
         }
 
@@ -263,7 +277,7 @@ namespace Tests
             F(cargo, "railVector").SetValue(new Vector3(0, 0, 5));
             WeaponMountConfigs.CustomTrailerMounts.Add("TrailerRail1");
             try { cargo.RailLaunch(); }
-            finally { WeaponMountConfigs.CustomTrailerMounts.Clear(); }
+            finally { WeaponMountConfigs.CustomTrailerMounts.Remove("TrailerRail1"); }
             Assert.Equal(new Vector3(0, -1, 35), cargo.transform.localPosition);
             Assert.Equal(1, cargo.launches);
 
@@ -345,6 +359,21 @@ namespace Tests
                 Assert.Equal(now, F(pod, "lastJammingTick").GetValue<float>());
                 Assert.Equal(Vector3.forward, pod.transform.forward);
 
+                // A layer-6 collider in the way, an inactive server or no HQ each stop the jam.
+                F(pod, "lastJammingTick").SetValue(now - 1f);
+                var wall = Make<BoxCollider>("wall");
+                wall.gameObject.layer = 6;
+                wall.transform.position = new Vector3(0, 0, 250);
+                wall.size = new Vector3(10, 10, 10);
+                Call(pod, "FixedUpdate");
+                wall.enabled = false;
+                manager.Server.Active = false;
+                Call(pod, "FixedUpdate");
+                manager.Server.Active = true;
+                vehicle.NetworkHQ = null;
+                Call(pod, "FixedUpdate");
+                Assert.Equal(1f, target.jammed);
+
                 F(pod, "attachedUnit").SetValue(target);
                 Call(pod, "FixedUpdate");
                 Assert.Equal(1, pod.ticks);
@@ -360,6 +389,8 @@ namespace Tests
         {
             var turret = Make<Turret>("turret");
             turret.attachedUnit = Make<Ship>("ship");
+            var levelLoad = AccessTools.Field(typeof(PlayerLoop), "levelLoadTime");
+            object loadTime = levelLoad.GetValue(null);
             var h = new Harmony("test.turret");
             h.Patch(AccessTools.Method(typeof(Turret), nameof(Turret.AssessTargetPriority)), postfix: new HarmonyMethod(typeof(WeaponPatchTests), nameof(SeeThreshold)));
             try
@@ -388,8 +419,27 @@ namespace Tests
                     Assert.Equal(runs ? -5f : float.NaN, turret.lastPriorityThreshold);
                     Assert.Equal(runs ? -5f : 0f, seenThreshold);
                 }
+
+                // At level time 0 (a multiple of 100 s) the postfix hands the turret an aircraft not yet engaged by its unit.
+                turret.attachedUnit.persistentID = new PersistentID { Id = 9 };
+                var ownMissile = Candidate("SAM2", false, 0, null);
+                ownMissile.ownerID = turret.attachedUnit.persistentID;
+                levelLoad.SetValue(null, Time.time);
+                foreach ((int known, bool ownUnknown, bool assigned) in new[] { (1, false, true), (2, false, false), (0, true, false) })
+                {
+                    var plane = Make<Aircraft>("plane");
+                    for (int i = 0; i < known; i++) plane.missileWarning.knownMissiles.Add(Candidate("AAM1", false, 0, plane));
+                    if (ownUnknown) F(plane.missileWarning, "unknownMissiles").GetValue<List<Missile>>().Add(ownMissile);
+                    F(turret, "target").SetValue(null);
+                    turret.AssessTargetPriority(plane, 0f);
+                    Assert.Same(assigned ? plane : null, F(turret, "target").GetValue<Unit>());
+                }
             }
-            finally { h.UnpatchAll("test.turret"); }
+            finally
+            {
+                h.UnpatchAll("test.turret");
+                levelLoad.SetValue(null, loadTime);
+            }
         }
 
         [Fact]
@@ -471,7 +521,7 @@ namespace Tests
                 Assert.Equal("was lost", KillTypeExtensions.GetVerb(KillType.Bomb, false));
                 Assert.Equal("crashed into", KillTypeExtensions.GetVerb(KillType.Crash, true));
             }
-            finally { KillMessageConfigs.KillerMessages.Clear(); }
+            finally { KillMessageConfigs.KillerMessages.Remove(KillType.Bomb); }
 
             Assert.Equal(0, PatchWithConfig("[Text]\nkillfeed = false\n", "KillTypeExtensionsPatch"));
             Assert.Equal(0, PatchWithConfig("[Text]\nshipNames = false\n", "ShipNamePatch"));
