@@ -113,7 +113,7 @@ public partial class HUDTurretCrosshair
 {
     private Gun gun;
     private Turret turret;
-    private Image crosshair, readinessCircle, circle;
+    private Image crosshair, circle;
 
     public void Refresh(Camera mainCamera, out Vector3 crosshairPosition)
     {
@@ -172,6 +172,14 @@ public partial class HintsTipsDisplay
 public partial class JoinMenu
 {
     private void OnEnable() { }
+}
+
+public partial class AircraftSelectionMenu
+{
+    public List<WeaponSelector> weaponSelectors = new List<WeaponSelector>();
+
+    // One selector a hardpoint set: here the menu's own children.
+    public void SetupWeaponSelectors() => weaponSelectors = new List<WeaponSelector>(GetComponentsInChildren<WeaponSelector>());
 }
 
 public partial class WeaponSelector

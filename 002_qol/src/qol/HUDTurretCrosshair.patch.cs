@@ -26,8 +26,8 @@ namespace qol
                 var traverse = Traverse.Create(__instance);
                 if (traverse.Field("gun").GetValue() == null)
                 {
-                    traverse.Field("crosshair").Field("enabled").SetValue(false);
-                    traverse.Field("readinessCircle").Field("enabled").SetValue(false);
+                    traverse.Field("crosshair").Property("enabled").SetValue(false);
+                    traverse.Field("circle").Property("enabled").SetValue(false);
 
                     Turret turret = traverse.Field("turret").GetValue<Turret>();
 
