@@ -192,7 +192,7 @@ namespace Tests
         public void Q42_HudInThirdPersonViewsOnlyWhenSwitchedOn()
         {
             var hud = Make<CombatHUD>();
-            hud.aircraft = Make<Aircraft>();
+            var aircraft = hud.aircraft = Make<Aircraft>();
             DynamicMap map = MakeMap();
             var orbit = Make<CameraOrbitState>();
             var chase = Make<CameraChaseState>();
@@ -213,12 +213,12 @@ namespace Tests
                 Assert.True(Shown(CameraMode.cockpit, () => chase.EnterState(null)));
                 hud.aircraft = null;
                 Assert.False(Shown(CameraMode.orbit, map.Maximize));
-                hud.aircraft = orbit.gameObject.AddComponent<Aircraft>();
+                hud.aircraft = aircraft;
             }, "MinimapMaxHUDPatch", "MinimapMinHUDPatch", "ThirdPersonHUDPatch_Orbit", "ThirdPersonHUDPatch_Chase"));
             Assert.False(Shown(CameraMode.orbit, map.Maximize));
             Assert.False(Shown(CameraMode.cockpit, () => chase.EnterState(null)));
             CameraStateManager.cameraMode = CameraMode.cockpit;
-            Destroy(hud, hud.aircraft, map, map.mapBackground, map.mapImage, orbit, chase);
+            Destroy(hud, aircraft, map, map.mapBackground, map.mapImage, orbit, chase);
         }
 
         [Fact]
@@ -481,11 +481,14 @@ namespace Tests
         [Fact]
         public void Q51_VersionCarriesTheModVersionAndTagStaysWhilePaused()
         {
-            string version = Application.version;
+            // Read unpatched through the property's backing field, so the one set back is the one found.
+            Traverse stored = Traverse.Create(typeof(Application)).Field("<version>k__BackingField");
+            string version = stored.GetValue<string>();
+            int warnings = fixture.Count(LogLevel.Warning, "Updated game version to 0.30.1_qol-v1.1.8.0");
             Application.version = "0.30.1";
             Assert.Equal("0.30.1_qol-v1.1.8.0", Application.version);
-            Application.version = version;
-            Assert.True(fixture.Count(LogLevel.Warning, "Updated game version to 0.30.1_qol-v1.1.8.0") > 0);
+            Assert.Equal(warnings + 1, fixture.Count(LogLevel.Warning, "Updated game version to 0.30.1_qol-v1.1.8.0"));
+            stored.SetValue(version);
 
             var ui = Make<GameplayUI>();
             ui.gameplayCanvas = ui.gameObject.AddComponent<Canvas>();
