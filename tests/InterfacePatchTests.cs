@@ -26,8 +26,7 @@ namespace Tests
 
         private static Type Patch(string name) => AccessTools.Inner(typeof(QOLPlugin), name);
 
-        private static object Call(object target, string method, params object[] args) =>
-            AccessTools.Method(target.GetType(), method).Invoke(target, args);
+        private static object Call(object target, string method) => AccessTools.Method(target.GetType(), method).Invoke(target, null);
 
         private static T Field<T>(object target, string field) => Traverse.Create(target).Field<T>(field).Value;
 
@@ -325,7 +324,7 @@ namespace Tests
             File.WriteAllText(bundle, "Fractured");
             try
             {
-                Patched("Misc", "moon", false, level.ApplyMapSettings);
+                Patched("Misc", "moon", false, level.ApplyMapSettings); // no class: only the switch is set
                 Assert.Equal(0.2f, Field<LevelInfo.SkyAnimData>(level, "skyAnimData").hazeAmount);
                 Assert.Same(moon, filter.mesh);
                 level.LoadFromMission();
