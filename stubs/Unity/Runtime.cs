@@ -131,8 +131,9 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Frame();
         }
 
-        // Destroys the scene's objects but those kept with DontDestroyOnLoad, then raises SceneManager.sceneLoaded.
-        public static Scene LoadScene(string name)
+        // Destroys the scene's objects but those kept with DontDestroyOnLoad, makes the new scene's own objects
+        // (loadObjects, when given), then raises SceneManager.sceneLoaded: Unity's handlers see the loaded scene.
+        public static Scene LoadScene(string name, Action loadObjects = null)
         {
             foreach (GameObject go in Object.live.OfType<GameObject>()
                          .Where(g => g.transform.parent == null && !g.dontDestroyOnLoad).ToArray())
@@ -140,6 +141,7 @@ namespace UnityEngine
             var scene = new Scene(name, SceneManager.GetActiveScene().handle + 1);
             SceneManager.activeScene = scene;
             levelLoadTime = Time.time;
+            loadObjects?.Invoke();
             SceneManager.RaiseSceneLoaded(scene, LoadSceneMode.Single);
             return scene;
         }
