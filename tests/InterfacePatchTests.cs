@@ -545,7 +545,7 @@ namespace Tests
             }
             finally
             {
-                h.UnpatchAll("test.interface");
+                PluginsFixture.Unpatch(h);
                 PatchConfigRegistry.Initialize(fixture.Plugins.OfType<QOLPlugin>().Single().Config);
                 File.Delete(path);
             }

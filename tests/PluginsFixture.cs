@@ -30,6 +30,14 @@ namespace Tests
             lock (Log) return Log.Count(e => e.Level == level && e.Data.ToString().Contains(text));
         }
 
+        // Removes only the patches this instance owns: Harmony's UnpatchAll(id) removes by patch method, so it would
+        // also drop the plug-in's own patches made with the same methods.
+        public static void Unpatch(HarmonyLib.Harmony harmony)
+        {
+            foreach (System.Reflection.MethodBase method in HarmonyLib.Harmony.GetAllPatchedMethods().ToList())
+                harmony.Unpatch(method, HarmonyLib.HarmonyPatchType.All, harmony.Id);
+        }
+
         public void Dispose() => Logger.Listeners.Remove(this);
     }
 

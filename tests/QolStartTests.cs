@@ -152,7 +152,7 @@ namespace Tests
             }
             finally
             {
-                h.UnpatchAll("test.q2");
+                PluginsFixture.Unpatch(h);
                 PatchConfigRegistry.Initialize(Plugin.Config);
                 File.Delete(path);
             }
@@ -214,7 +214,7 @@ namespace Tests
             finally
             {
                 QOLPlugin.isTrailer = false;
-                h.UnpatchAll("test.q8");
+                PluginsFixture.Unpatch(h);
                 UnityEngine.Object.Destroy(early);
                 UnityEngine.Object.Destroy(late);
                 restore();

@@ -61,7 +61,7 @@ namespace Tests
             }
             finally
             {
-                h.UnpatchAll("test.weapons");
+                PluginsFixture.Unpatch(h);
                 PatchConfigRegistry.Initialize(fixture.Plugins.OfType<QOLPlugin>().Single().Config);
                 File.Delete(path);
             }
@@ -437,7 +437,7 @@ namespace Tests
             }
             finally
             {
-                h.UnpatchAll("test.turret");
+                PluginsFixture.Unpatch(h);
                 levelLoad.SetValue(null, loadTime);
             }
         }
