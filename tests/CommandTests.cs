@@ -226,13 +226,14 @@ namespace Tests
         public void Object_ByNameOfTheFieldsType_NullClears()
         {
             WeaponMount mount = Asset<WeaponMount>("cmdMo");
-            mount.info = Asset<WeaponInfo>("cmdInfoO");
-            GameObject prefab = Go("cmdPrefabO");
-            RunOnce("mount cmdMo prefab cmdPrefabO", "mount cmdMo info null");
-            Run("mount cmdMo info cmdPrefabO");
+            // A prefab and an asset of one name: each field takes the object of its own type.
+            GameObject prefab = Go("cmdO");
+            WeaponInfo info = Asset<WeaponInfo>("cmdO");
+            RunOnce("mount cmdMo prefab cmdO", "mount cmdMo info cmdO");
             Assert.Same(prefab, mount.prefab);
+            Assert.Same(info, mount.info);
+            RunOnce("mount cmdMo info null");
             Assert.Null(mount.info);
-            Assert.Equal(1, Errors("Failed: mount cmdMo info cmdPrefabO"));
         }
 
         [Fact]
