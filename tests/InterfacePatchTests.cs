@@ -441,7 +441,7 @@ namespace Tests
             Assert.Equal(1f, canard.localEulerAngles.x, 3);
 
             local.playerRef.Player = local.gameObject.AddComponent<NuclearOption.Networking.Player>();
-            local.IsLocalPlayer = true;
+            local.Identity.IsLocalPlayer = true;
             Call(remote, "OnStartClient");
             Call(local, "OnStartClient");
             Assert.Null(remote.transform.Find("nightlight"));
@@ -529,26 +529,7 @@ namespace Tests
             Destroy(aircraft);
         }
 
-        // Applies the patch classes with a temporary Harmony while the .cfg sets section/key; runs `check` while they
-        // are applied and tells whether anything was patched. The registry is given back the plug-in's own Config.
-        private bool Patched(string section, string key, bool value, Action check, params string[] classes)
-        {
-            string path = Path.Combine(Path.GetTempPath(), $"qol-test-{key}.cfg");
-            File.WriteAllText(path, $"[{section}]\n{key} = {value}\n");
-            PatchConfigRegistry.Initialize(new ConfigFile(path));
-            var h = new Harmony("test.interface");
-            try
-            {
-                foreach (string name in classes) h.CreateClassProcessor(Patch(name)).Patch();
-                check?.Invoke();
-                return Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains("test.interface"));
-            }
-            finally
-            {
-                PluginsFixture.Unpatch(h);
-                PatchConfigRegistry.Initialize(fixture.Plugins.OfType<QOLPlugin>().Single().Config);
-                File.Delete(path);
-            }
-        }
+        private bool Patched(string section, string key, bool value, Action check, params string[] classes) =>
+            fixture.Patched($"[{section}]\n{key} = {value}\n", check, classes).Length > 0;
     }
 }

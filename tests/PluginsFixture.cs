@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using Host;
+using qol;
+using qol.PatchConfig;
 using Xunit;
 
 namespace Tests
@@ -36,6 +40,29 @@ namespace Tests
         {
             foreach (System.Reflection.MethodBase method in HarmonyLib.Harmony.GetAllPatchedMethods().ToList())
                 harmony.Unpatch(method, HarmonyLib.HarmonyPatchType.All, harmony.Id);
+        }
+
+        // Applies the named qol patch classes through a temporary Harmony instance while the switch registry reads the
+        // given .cfg text, runs check while they are applied, then removes them and gives the registry back the plug-in's
+        // own Config. Answers the names of the methods they patched.
+        public string[] Patched(string cfg, Action check, params string[] classes)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, cfg);
+            var harmony = new HarmonyLib.Harmony("test.switch");
+            try
+            {
+                PatchConfigRegistry.Initialize(new ConfigFile(path));
+                foreach (string name in classes) harmony.CreateClassProcessor(HarmonyLib.AccessTools.Inner(typeof(QOLPlugin), name)).Patch();
+                check?.Invoke();
+                return harmony.GetPatchedMethods().Select(m => m.Name).OrderBy(n => n).ToArray();
+            }
+            finally
+            {
+                Unpatch(harmony);
+                PatchConfigRegistry.Initialize(Plugins.OfType<QOLPlugin>().Single().Config);
+                File.Delete(path);
+            }
         }
 
         public void Dispose() => Logger.Listeners.Remove(this);

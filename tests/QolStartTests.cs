@@ -135,27 +135,15 @@ namespace Tests
         [Fact]
         public void Q2_PatchSwitchesAndValuesFollowTheCfg()
         {
-            string path = Path.GetTempFileName();
-            var h = new Harmony("test.q2");
-            try
+            fixture.Patched("", () =>
             {
-                PatchConfigRegistry.Initialize(new ConfigFile(path));
                 Assert.False(PatchConfigRegistry.IsEnabled(Inner("MinimapMaxHUDPatch")));
                 Assert.True(PatchConfigRegistry.IsEnabled(Inner("ShipNamePatch")));
-
-                File.WriteAllText(path, "[Misc]\nthirdPersonHUD = true\n[Text]\nshipNames = false\n[Technical]\nleadPipSize = 20\n");
-                PatchConfigRegistry.Initialize(new ConfigFile(path));
-                foreach (string name in ThirdPerson.Append("ShipNamePatch"))
-                    h.CreateClassProcessor(Inner(name)).Patch();
-                Assert.Equal(new[] { "EnterState", "EnterState", "Maximize", "Minimize" }, OwnedBy("test.q2").Select(m => m.Name).OrderBy(n => n));
-                Assert.Equal(20f, (float)Inner("SimpleDualPipPatch").GetField("LeadPipSize").GetValue(null));
-            }
-            finally
-            {
-                PluginsFixture.Unpatch(h);
-                PatchConfigRegistry.Initialize(Plugin.Config);
-                File.Delete(path);
-            }
+            });
+            string[] patched = fixture.Patched("[Misc]\nthirdPersonHUD = true\n[Text]\nshipNames = false\n[Technical]\nleadPipSize = 20\n",
+                () => Assert.Equal(20f, (float)Inner("SimpleDualPipPatch").GetField("LeadPipSize").GetValue(null)),
+                ThirdPerson.Append("ShipNamePatch").ToArray());
+            Assert.Equal(new[] { "EnterState", "EnterState", "Maximize", "Minimize" }, patched);
             Assert.Equal(15f, (float)Inner("SimpleDualPipPatch").GetField("LeadPipSize").GetValue(null));
         }
 

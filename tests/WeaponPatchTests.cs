@@ -48,25 +48,6 @@ namespace Tests
             return so;
         }
 
-        // Applies one switched class through a temporary Harmony instance with the given .cfg text; returns what it patched.
-        private int PatchWithConfig(string cfg, string patchClass)
-        {
-            string path = Path.Combine(Path.GetTempPath(), "weapons-test.cfg");
-            File.WriteAllText(path, cfg);
-            var h = new Harmony("test.weapons");
-            try
-            {
-                PatchConfigRegistry.Initialize(new ConfigFile(path));
-                return h.CreateClassProcessor(AccessTools.Inner(typeof(QOLPlugin), patchClass)).Patch()?.Count ?? 0;
-            }
-            finally
-            {
-                PluginsFixture.Unpatch(h);
-                PatchConfigRegistry.Initialize(fixture.Plugins.OfType<QOLPlugin>().Single().Config);
-                File.Delete(path);
-            }
-        }
-
         [Fact]
         public void Q21_VlsBoostersByMissileAndOwner()
         {
@@ -499,8 +480,8 @@ namespace Tests
             Call(rotor, "RotorShaft_OnSpawnedInPosition");
             Assert.True(rotor.unfolded);
 
-            Assert.Equal(0, PatchWithConfig("[Misc]\nneutralFold = false\n", "RotorShaftPatche"));
-            Assert.Equal(1, PatchWithConfig("[Misc]\nneutralFold = true\n", "RotorShaftPatche"));
+            Assert.Equal(0, fixture.Patched("[Misc]\nneutralFold = false\n", null, "RotorShaftPatche").Length);
+            Assert.Equal(1, fixture.Patched("[Misc]\nneutralFold = true\n", null, "RotorShaftPatche").Length);
         }
 
         [Fact]
@@ -523,9 +504,9 @@ namespace Tests
             }
             finally { KillMessageConfigs.KillerMessages.Remove(KillType.Bomb); }
 
-            Assert.Equal(0, PatchWithConfig("[Text]\nkillfeed = false\n", "KillTypeExtensionsPatch"));
-            Assert.Equal(0, PatchWithConfig("[Text]\nshipNames = false\n", "ShipNamePatch"));
-            Assert.Equal(1, PatchWithConfig("[Text]\nshipNames = true\n", "ShipNamePatch"));
+            Assert.Equal(0, fixture.Patched("[Text]\nkillfeed = false\n", null, "KillTypeExtensionsPatch").Length);
+            Assert.Equal(0, fixture.Patched("[Text]\nshipNames = false\n", null, "ShipNamePatch").Length);
+            Assert.Equal(1, fixture.Patched("[Text]\nshipNames = true\n", null, "ShipNamePatch").Length);
         }
 
         [Fact]

@@ -341,7 +341,6 @@ namespace NuclearOption.Networking
     {
         public string PlayerName;
         public ulong SteamID;
-        public bool IsLocalPlayer;
 
         public void KickReason(string reason, string title) { }
     }

@@ -57,7 +57,6 @@ public partial class Aircraft
     public Cockpit cockpit;
     public float radarAlt, RCS;
     public PlayerRef playerRef;
-    public bool IsLocalPlayer;
     public Loadout loadout;
     public MissileWarning missileWarning = new MissileWarning();
     public int starts;
