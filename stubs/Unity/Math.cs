@@ -1,4 +1,4 @@
-// Stand-in for Unity's math types (Vector3, Quaternion, Mathf, Random): plain arithmetic, no engine.
+// Stand-in for Unity's math types (Vector3, Quaternion, Mathf): plain arithmetic, no engine.
 using System;
 
 namespace UnityEngine
