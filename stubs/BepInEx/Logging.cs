@@ -52,7 +52,6 @@ namespace BepInEx.Logging
             foreach (ILogListener listener in new List<ILogListener>(Logger.Listeners)) listener.LogEvent(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);

@@ -48,7 +48,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath => Path.Combine(Directory.GetCurrentDirectory(), "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -136,7 +136,6 @@ namespace UnityEngine
 
         public int positionCount { get => positions.Length; set => Array.Resize(ref positions, value); }
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
-        public Vector3 GetPosition(int index) => positions[index];
     }
 
     public class Camera : Behaviour

@@ -339,7 +339,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => isEnabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -352,16 +351,6 @@ namespace UnityEngine
             PlayerLoop.coroutines.Add(co);
             co.Step();
             return co;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine co in PlayerLoop.coroutines.Where(c => c.owner == this)) co.done = true;
         }
     }
 
@@ -376,8 +365,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
@@ -427,7 +414,6 @@ namespace UnityEngine
             return new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         // A descendant by name or path "a/b".

@@ -12,10 +12,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledTime => time;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static int renderedFrameCount => frameCount;
         public static float timeSinceLevelLoad => time - PlayerLoop.levelLoadTime;
