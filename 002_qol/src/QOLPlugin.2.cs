@@ -10,7 +10,6 @@ using UnityEngine;
 using NuclearOption.SavedMission;
 using HarmonyLib;
 using NuclearOption.Networking;
-using Unity.Mathematics;
 using Object = UnityEngine.Object;
 using System.Collections;
 using BepInEx.Logging;

@@ -346,9 +346,3 @@ namespace UnityEngine.Rendering.Universal
         public ClampedFloatParameter intensity = new ClampedFloatParameter(0f, 0f, 1f);
     }
 }
-
-namespace UnityEngine.Networking
-{
-    // Only a using directive names this namespace (NightVision.patch.cs); a namespace needs a type to exist.
-    internal static class Empty { }
-}

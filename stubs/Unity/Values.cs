@@ -1,4 +1,4 @@
-// Stand-in for Unity's small value types (Color, Vector2, Vector4, Rect), Random and Unity.Mathematics: plain arithmetic.
+// Stand-in for Unity's small value types (Color, Vector2, Vector4, Rect) and Random: plain arithmetic.
 using System;
 
 namespace UnityEngine
@@ -75,10 +75,4 @@ namespace UnityEngine
             }
         }
     }
-}
-
-namespace Unity.Mathematics
-{
-    // Only a using directive names this namespace (QOLPlugin.2.cs); a namespace needs a type to exist.
-    public static class math { }
 }

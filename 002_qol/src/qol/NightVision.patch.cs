@@ -1,7 +1,6 @@
 using System;
 using BepInEx;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Rendering.Universal;
 using HarmonyLib;
 using static UnityEngine.Random;
