@@ -21,6 +21,10 @@ namespace Host
 
         public static List<BaseUnityPlugin> StartPlugins(IEnumerable<string> assemblyPaths)
         {
+            // The game's loading screen, which stays up while the plug-ins start (qol dresses it on a client).
+            var loadingScreen = new GameObject("LoadingScreen", typeof(Canvas), typeof(LoadingScreen));
+            new GameObject("background", typeof(Image), typeof(AspectRatioFitter)).transform.SetParent(loadingScreen.transform, false);
+            UnityEngine.Object.DontDestroyOnLoad(loadingScreen);
             var plugins = new List<BaseUnityPlugin>();
             foreach (string path in assemblyPaths)
             {
@@ -33,10 +37,6 @@ namespace Host
                     plugins.Add((BaseUnityPlugin)holder.AddComponent(type));
                 }
             }
-            // The game's loading screen, which stays up while the plug-ins start (qol dresses it on a client).
-            var loadingScreen = new GameObject("LoadingScreen", typeof(Canvas), typeof(LoadingScreen));
-            new GameObject("background", typeof(Image), typeof(AspectRatioFitter)).transform.SetParent(loadingScreen.transform, false);
-            UnityEngine.Object.DontDestroyOnLoad(loadingScreen);
             PlayerLoop.LoadScene(MainMenuScene);
             return plugins;
         }

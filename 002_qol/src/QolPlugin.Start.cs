@@ -45,9 +45,6 @@ public partial class QOLPlugin : BaseUnityPlugin
         kflogger = BepInEx.Logging.Logger.CreateLogSource("qol.killfeed");
 
         config_fastLoad = Config.Bind("Loading", "fastLoad", false, "Applies the command config without spreading it over frames: a shorter but frozen load.");
-        config_designations = Config.Bind("Features", "designations", true, "Designations (read by no patch in this version).");
-        config_rightSideIbis = Config.Bind("Features", "rightSideIbis", true, "IBIS on the right side (read by no patch in this version).");
-        config_cockpitLights = Config.Bind("Features", "cockpitLights", true, "Cockpit lights (read by no patch in this version).");
         config_lifeRafts = Config.Bind("Features", "lifeRafts", true, "Sunk ships leave life rafts with their crew.");
         config_mapTopologyColor = Config.Bind("Map", "mapTopologyColor", new Vector4(1f, 1f, 1f, 1f), "Map topology colour (r, g, b, a); grid lines get half of it.");
         config_mapBackgroundColor = Config.Bind("Map", "mapBackgroundColor", new Vector4(0f, 0f, 0f, 1f), "Map background colour (r, g, b, a).");

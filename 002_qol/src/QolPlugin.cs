@@ -14,6 +14,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.Rendering;
 using qol.Multiplayer;
 using qol.Utilities;
+using qol.UI;
 using qol.CommandProcessing.Core;
 using qol.CommandProcessing.Handlers;
 using qol.CommandProcessing.Processing;
@@ -99,7 +100,7 @@ public partial class QOLPlugin : BaseUnityPlugin
             // The Image and the AspectRatioFitter sit on the same GameObject. A ratio of 16/9
             // gives about 1.778.
             LoadingImageObject.GetComponent<Image>().GetComponent<AspectRatioFitter>().aspectRatio = 16f/9f;
-            global::LoadingScreen loadingScreen = LoadingScreen.GetComponent<global::LoadingScreen>();
+            LoadingScreen loadingScreen = LoadingScreen.GetComponent<LoadingScreen>();
             FieldInfo[] fields = loadingScreen.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 
             // Grows the array one slot per background name. With no names, an empty array is still

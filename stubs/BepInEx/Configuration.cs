@@ -102,11 +102,9 @@ namespace BepInEx.Configuration
         internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
             : base(file, section, key, description)
         {
-            DefaultValue = defaultValue;
             Value = defaultValue;
         }
 
-        public T DefaultValue { get; }
         public T Value { get; set; }
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }

@@ -53,7 +53,6 @@ public partial class Aircraft : Unit
         ejectionDelayMs = 1000;
         ejectionForce = 500;
         yield return null;
-        foreach (Pilot pilot in pilots) pilot.ejected = true;
     }
 }
 
@@ -61,7 +60,6 @@ public partial class Pilot : MonoBehaviour
 {
     public Aircraft aircraft;
     public float health = 100f;
-    public bool ejected;
 
     public void TakeGForceDamage(float sqrGForces)
     {

@@ -44,7 +44,6 @@ namespace Mirage
         // Every networked object carries an identity; an object built without one gets it here.
         public NetworkIdentity Identity => identity != null ? identity : identity = GetComponentInParent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>();
         public bool IsServer => Identity.IsServer;
-        public bool IsClient => Identity.IsClient;
         public bool IsHost => Identity.IsHost;
         public bool IsLocalPlayer => Identity.IsLocalPlayer;
         public uint NetId => Identity.NetId;

@@ -30,7 +30,6 @@ public partial class Unit
     public FactionHQ NetworkHQ;
     public Radar radar;
     public float jammed;
-    public bool killed;
     public List<IRSource> irSources = new List<IRSource>();
     public GlobalPosition NetworkstartPosition;
     public Quaternion NetworkstartRotation;
@@ -46,7 +45,7 @@ public partial class Unit
     public GlobalPosition GlobalPosition() => transform.position.ToGlobalPosition();
     public void Jam(JamEventArgs e) => jammed += e.jamAmount;
     public void AddIRSource(IRSource source) => irSources.Add(source);
-    public void ReportKilled() => killed = true;
+    public void ReportKilled() { }
     public UnitPart GetRandomPart() => GetComponentInChildren<UnitPart>();
 }
 
@@ -79,9 +78,7 @@ public static partial class GameManager
 {
     public static GameState gameState;
     public static Rewired.Player playerInput;
-    public static DisconnectInfo disconnectReason;
-
-    public static void SetDisconnectReason(DisconnectInfo info) => disconnectReason = info;
+    public static void SetDisconnectReason(DisconnectInfo info) { }
 }
 
 public enum GameState { Menu, Multiplayer, Respawn }

@@ -53,7 +53,6 @@ public partial class MissileSeeker : MonoBehaviour
     protected Unit targetUnit;
     protected GlobalPosition knownPos;
     protected float loftAmount, terminalRange, maxLead, jamAccumulation;
-    public int chaffEvents;
 
     protected void Track()
     {
@@ -65,7 +64,7 @@ public partial class ARHSeeker
 {
     public void Initialize() => missile ??= GetComponentInParent<Missile>();
     public void Seek() => Track();
-    public void ARHSeeker_OnChaff(RadarChaff source) => chaffEvents++;
+    public void ARHSeeker_OnChaff(RadarChaff source) { }
 }
 
 public partial class SARHSeeker
@@ -74,7 +73,7 @@ public partial class SARHSeeker
 
     public void Initialize() => missile ??= GetComponentInParent<Missile>();
     public void Seek() => Track();
-    public void SARHSeeker_OnChaff(RadarChaff source) => chaffEvents++;
+    public void SARHSeeker_OnChaff(RadarChaff source) { }
     private void SendTargetInfo() => sentPos = knownPos;
 }
 

@@ -72,17 +72,17 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Shader shader;
         public Color color = Color.white;
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
     }
 
     public class Mesh : Object { }
 
     public class AudioClip : Object { }
 
-    // A stand-in bundle file lists its assets' names, one a line; loading them yields the live objects of those names.
+    // A stand-in bundle file lists its assets' names, one a line; loading them yields the objects of those names,
+    // made as loading a bundle does when none is loaded yet.
     public class AssetBundle : Object
     {
         private string[] names;
@@ -92,6 +92,8 @@ namespace UnityEngine
 
         public T[] LoadAllAssets<T>() where T : Object
         {
+            foreach (string name in names.Where(n => !live.OfType<T>().Any(o => !(o is AssetBundle) && o.name == n)))
+                ((T)Activator.CreateInstance(typeof(T))).name = name;
             T[] found = live.OfType<T>().Where(o => !(o is AssetBundle) && names.Contains(o.name)).ToArray();
             loaded.AddRange(found);
             return found;
@@ -276,11 +278,10 @@ namespace UnityEngine.Rendering
 {
     public class VolumeParameter<T>
     {
-        public bool overrideState;
         protected T current;
 
         public virtual T value { get => current; set => current = value; }
-        public void Override(T x) { overrideState = true; value = x; }
+        public void Override(T x) { value = x; }
     }
 
     public class MinFloatParameter : VolumeParameter<float>

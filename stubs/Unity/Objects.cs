@@ -122,7 +122,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public void SetActive(bool value)
         {
@@ -259,7 +258,6 @@ namespace UnityEngine
         public Transform transform => owner.transform;
         public override string name { get => owner?.name ?? ""; set { if (owner != null) owner.name = value; } }
         public string tag { get => owner.tag; set => owner.tag = value; }
-        public bool CompareTag(string tag) => owner.CompareTag(tag);
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);

@@ -99,7 +99,7 @@ namespace UnityEngine
         internal static float levelLoadTime;
         public static float FrameStep { get; set; } = 1f / 60f;
 
-        // One frame: Start for new behaviours, Update, coroutines, LateUpdate, then end-of-frame coroutines.
+        // One frame: Start for new behaviours, FixedUpdate (one physics step a frame), Update, coroutines, LateUpdate, then end-of-frame coroutines.
         public static void Frame()
         {
             Time.frameCount++;
@@ -112,6 +112,7 @@ namespace UnityEngine
                 b.started = true;
                 Component.SendMessage(b, "Start");
             }
+            foreach (MonoBehaviour b in running.Where(b => b)) Component.SendMessage(b, "FixedUpdate");
             foreach (MonoBehaviour b in running.Where(b => b)) Component.SendMessage(b, "Update");
             foreach (Coroutine co in coroutines.ToArray())
                 if (!co.endOfFrame && co.Ready) co.Step();

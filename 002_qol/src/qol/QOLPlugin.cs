@@ -16,6 +16,7 @@ using UnityEngine.SceneManagement;
 
 namespace qol
 {
+    [BepInDependency("com.brarirex.blueprinter.kestrel", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class QOLPlugin : BaseUnityPlugin
     {
         /// <summary>

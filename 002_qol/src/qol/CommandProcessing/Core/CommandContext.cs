@@ -33,7 +33,8 @@ public class CommandContext
             return FindObject(spec.Substring(0, colon)).GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == type)
                 ?? throw new ArgumentException($"no {type} on '{spec.Substring(0, colon)}'");
         }
-        return (object)PathLookup.Find(spec, true) ?? FindAsset<ScriptableObject>(spec);
+        return (object)PathLookup.Find(spec, true) ?? Resources.FindObjectsOfTypeAll<ScriptableObject>().FirstOrDefault(o => o.name == spec)
+            ?? throw new ArgumentException($"no object at '{spec}' and no asset named '{spec}'");
     }
 
     public T FindAsset<T>(string name) where T : Object =>

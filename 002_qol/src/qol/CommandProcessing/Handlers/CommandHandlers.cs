@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Linq;
+using HarmonyLib;
 using NuclearOption.SavedMission;
 using UnityEngine;
 using qol.CommandProcessing.Core;
@@ -83,8 +84,8 @@ public class AddComponentHandler : ICommandHandler
     public void Handle(string[] args, CommandContext context)
     {
         GameObject target = context.FindObject(args[0]);
-        Type type = new[] { typeof(Aircraft).Assembly, typeof(GameObject).Assembly }.SelectMany(a => a.GetTypes())
-            .FirstOrDefault(t => (t.Name == args[1] || t.FullName == args[1]) && typeof(Component).IsAssignableFrom(t))
+        // Unity spreads its components over module assemblies, so every loaded assembly is searched.
+        Type type = AccessTools.AllTypes().FirstOrDefault(t => (t.Name == args[1] || t.FullName == args[1]) && typeof(Component).IsAssignableFrom(t))
             ?? throw new ArgumentException($"no component type '{args[1]}'");
         target.AddComponent(type);
     }

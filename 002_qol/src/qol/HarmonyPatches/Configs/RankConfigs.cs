@@ -3,5 +3,5 @@ namespace qol.HarmonyPatches.Configs;
 public static class RankConfigs
 {
     // Score needed for each rank, lowest first (RankThresholdPatch writes it into Player.rankThresholds).
-    public static readonly int[] RankThresholds = { 0, 100, 250, 500, 1000, 2000, 4000 };
+    public static readonly int[] RankThresholds = new int[0];
 }
