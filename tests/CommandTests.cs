@@ -6,7 +6,6 @@ using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;
 using qol;
-using qol.CommandProcessing.Processing;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -82,33 +81,6 @@ namespace Tests
         private int Errors(string text) => fixture.Count(LogLevel.Error, text);
 
         [Fact]
-        public void Q4_ConfigStartsAtOnceOnServer_AfterAFrameOnClient_NotWithoutResource()
-        {
-            const string started = "Starting load process coroutine";
-            PlayerLoop.Run(0.5f); // DelayedStart ends: the embedded commands.qol ran and the processing context exists
-            int n = fixture.Count(LogLevel.Info, started);
-            Assert.True(n >= 1);
-            bool client = QOLPlugin.notDedicatedServer;
-            try
-            {
-                QOLPlugin.notDedicatedServer = false;
-                Traverse.Create(Plugin).Method("ProcessConfigFileForModifications").GetValue();
-                Assert.Equal(n + 1, fixture.Count(LogLevel.Info, started));
-                QOLPlugin.notDedicatedServer = true;
-                Traverse.Create(Plugin).Method("ProcessConfigFileForModifications").GetValue();
-                Assert.Equal(n + 1, fixture.Count(LogLevel.Info, started));
-                PlayerLoop.Frame();
-                Assert.Equal(n + 2, fixture.Count(LogLevel.Info, started));
-            }
-            finally { QOLPlugin.notDedicatedServer = client; }
-
-            // An assembly without the resource: LoadEmbeddedConfig gives null, nothing is started, nothing fails.
-            Plugin.StartCoroutine(ConfigLoader.Process(Plugin, typeof(Aircraft).Assembly));
-            Assert.Equal(n + 2, fixture.Count(LogLevel.Info, started));
-            Assert.Equal(0, Errors("Failed processing config"));
-        }
-
-        [Fact]
         public void Q10_CreateConfigProcessorBuildsTheDispatcherOnce_SkipsCommentsAndBlanks()
         {
             Traverse dispatcher = Traverse.Create(Plugin).Field("_commandDispatcher");
@@ -179,13 +151,17 @@ namespace Tests
         }
 
         [Fact]
-        public void Q18_AddComponentFromTheGameAndUnity()
+        public void Q18_AddComponentFromAnyLoadedAssembly()
         {
             GameObject go = Go("cmdAdd18");
-            RunOnce("addcomponent cmdAdd18 WeaponManager", "addcomponent cmdAdd18 Rigidbody");
+            RunOnce("addcomponent cmdAdd18 WeaponManager", "addcomponent cmdAdd18 Rigidbody", "addcomponent cmdAdd18 ModuleComponent18");
             Assert.NotNull(go.GetComponent<WeaponManager>());
             Assert.NotNull(go.GetComponent<Rigidbody>());
+            Assert.NotNull(go.GetComponent<ModuleComponent18>());
         }
+
+        // A component in an assembly of its own, as Unity's modules hold theirs.
+        public class ModuleComponent18 : Component { }
 
         [Fact]
         public void Q19_LiveryFillsNewAircraftName()

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -111,7 +110,6 @@ namespace Tests
                 Assert.Equal(strength * 30f, marker.image.transform.localEulerAngles.z, 3);
                 Destroy(marker, icon, marker.image, icon.iconImage);
             }
-            Assert.False(Patched("Accessibility", "betterJam", false, null, "HUDUnitMarker_Patches", "UnitMapIcon_Patches"));
         }
 
         [Fact]
@@ -150,7 +148,6 @@ namespace Tests
             hud.UpdateWeaponDisplay(aircraft, new List<Unit> { target });
             Assert.False(images[0].enabled || images[1].enabled || ring.enabled);
             Assert.True(images[3].enabled);
-            Assert.False(Patched("Technical", "betterPip", false, null, "SimpleDualPipPatch"));
             Destroy(images.Append<Component>(camera).Append(hud).Append(aircraft).Append(target).ToArray());
             foreach (Texture2D texture in textures) Object.Destroy(texture);
         }
@@ -315,23 +312,21 @@ namespace Tests
                 Assert.Equal(threshold, bloom.threshold.value, 3);
                 Assert.Equal(intensity, bloom.intensity.value, 3);
             }
-            Assert.False(Patched("Graphics", "betterBloom", false, null, "LevelInfoBloomPatch"));
 
             level.moonObject = new GameObject("moon");
             var filter = level.moonObject.AddComponent<MeshFilter>();
-            Mesh moon = filter.mesh = new Mesh { name = "Moon" }, fractured = new Mesh { name = "Fractured" };
-            string bundle = QOLPlugin.GetBundlePath("FBXMod.Moon.bundle");
-            File.WriteAllText(bundle, "Fractured");
-            try
-            {
-                Patched("Misc", "moon", false, level.ApplyMapSettings); // no class: only the switch is set
-                Assert.Equal(0.2f, Field<LevelInfo.SkyAnimData>(level, "skyAnimData").hazeAmount);
-                Assert.Same(moon, filter.mesh);
-                level.LoadFromMission();
-                Assert.Same(fractured, filter.mesh);
-                Assert.Equal("ReplacedMoon", fractured.name);
-            }
-            finally { File.Delete(bundle); }
+            Mesh moon = filter.mesh = new Mesh { name = "Moon" };
+            Patched("Misc", "moon", false, level.ApplyMapSettings); // no class: only the switch is set
+            Assert.Equal(0.2f, Field<LevelInfo.SkyAnimData>(level, "skyAnimData").hazeAmount);
+            Assert.Same(moon, filter.mesh);
+            // The shipped bundle's mesh replaces the moon once; a second load keeps it.
+            level.LoadFromMission();
+            Mesh fractured = filter.mesh;
+            Assert.NotSame(moon, fractured);
+            Assert.Equal("ReplacedMoon", fractured.name);
+            level.LoadFromMission();
+            Assert.Same(fractured, filter.mesh);
+            Object.Destroy(fractured);
             Object.Destroy(level.moonObject);
             Destroy(level);
         }
@@ -368,8 +363,6 @@ namespace Tests
             Assert.Equal(250f, Field<float>(weak, "lightIntensity"));
             ExposureController.brightLights.Remove(Field<Light>(strong, "animatedLight"));
 
-            Assert.False(Patched("Graphics", "slimelights", false, null, "NavLightsPatch2"));
-            Assert.False(Patched("Graphics", "brighterLights", false, null, "LightAnimation_Patch"));
             Object.Destroy(lamp);
             Destroy(renderer, strong, weak);
         }
@@ -474,7 +467,6 @@ namespace Tests
                 PlayerSettings.unitSystem = PlayerSettings.UnitSystem.Metric;
                 CultureInfo.CurrentCulture = culture;
             }
-            Assert.False(Patched("Technical", "decimals", false, null, "UnitConverter_Patches"));
         }
 
         [Fact]

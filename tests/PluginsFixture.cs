@@ -21,6 +21,10 @@ namespace Tests
         public PluginsFixture()
         {
             Logger.Listeners.Add(this);
+            // A user's edited qol cfg, there before the plug-ins start.
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(Path.Combine(Paths.ConfigPath, "com.fennoro.qol.cfg"),
+                "[Graphics]\nqualityLevel = 2\nshadowResolution = veryhigh\nshadowDistance = 250\nterrainTreeDistance = 500\nLODcrossFade = true\n");
             Plugins = PluginHost.StartPlugins(PluginHost.DefaultPlugins);
         }
 

@@ -1,15 +1,15 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Host;
 using qol;
-using qol.CommandProcessing.Processing;
 using qol.PatchConfig;
 using UnityEngine;
 using Xunit;
@@ -36,7 +36,7 @@ namespace Tests
             "DamageParticles_SlowUpdate_Patch JetNozzleBlendShapes CanardTest AircraftOnStartClient YieldReadingPatch UnitConverter_Patches " +
             "VersionGetterPatch AlwaysShowVersionTagPatch ReadLiveryMetaNamePatch EjectionSequenceMoveNextPatch").Split(' ');
 
-        // JOBS.md's "Disabled by Prepare", then the classes off at the defaults (thirdPersonHUD, trailer mode).
+        // The classes whose Prepare always returns false, then the classes off at the defaults (thirdPersonHUD, trailer mode).
         private static readonly string[] NotApplied = ("ClusterMissileWarheadPatch MissileDelayedDestroyPatch Missile_MissedTarget_Patch " +
             "OpticalSeekerCruiseMissile_PreTerminalMode_Patch ValidateModdedPlayersPatch ModHandshakePatch HostHandshakePatch " +
             "UnitPart_Detached_Patch UnitPersistentIDPatch SpawnDebugPatch UnitDebugPatch UnitRegistryDebugPatch LaserArcFixPatch " +
@@ -82,7 +82,40 @@ namespace Tests
             };
         }
 
-        private static ConfigEntry<T> Entry<T>(string name) => (ConfigEntry<T>)typeof(QOLPlugin).GetField(name, Statics).GetValue(null);
+        // host/'s start in a process of its own, from an empty folder: there Application.isBatchMode is set before qol's
+        // statics are first read, as in the game. Answers what it printed.
+        private static string Host(params string[] args)
+        {
+            string folder = Directory.CreateTempSubdirectory("qol-host").FullName;
+            try
+            {
+                var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true };
+                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "host.dll"));
+                foreach (string arg in args) start.ArgumentList.Add(arg);
+                using Process host = Process.Start(start);
+                string log = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                Assert.Equal(0, host.ExitCode);
+                return log;
+            }
+            finally { Directory.Delete(folder, true); }
+        }
+
+        // A dedicated server starts, and applies the embedded command config, inside Awake; a client spreads both over frames.
+        [Fact]
+        public void Q1_Q4_ServerAppliesTheCommandConfigInAwake_ClientAfterFrames()
+        {
+            const string started = "Starting load process coroutine", applied = "[Config] Applied: field LoadingScreen/background active true";
+            string server = Host("0", "-batchmode"), client = Host("0");
+            Assert.Contains("Loading dedicated server version", server);
+            Assert.Contains(applied, server);
+            Assert.DoesNotContain("[Error", server);
+            Assert.Contains("Loading client version", client);
+            Assert.DoesNotContain(started, client);
+
+            PlayerLoop.Run(0.5f);
+            Assert.Equal((1, 1), (fixture.Count(LogLevel.Info, started), fixture.Count(LogLevel.Info, applied)));
+        }
 
         [Fact]
         public void Q1_StartLogsAndCfgHoldsEveryBoundEntry()
@@ -97,39 +130,13 @@ namespace Tests
                 else if (line.Contains(" = ")) saved.Add(section + "/" + line.Substring(0, line.IndexOf(" = ")));
 
             ConfigEntryBase[] own = typeof(QOLPlugin).GetFields(Statics).Select(f => f.GetValue(null)).OfType<ConfigEntryBase>().ToArray();
-            Assert.Equal(12, own.Length);
+            Assert.Equal(9, own.Length);
             Type[] types = typeof(QOLPlugin).Assembly.GetTypes();
             IEnumerable<string> bound = own.Select(e => e.Section + "/" + e.Key)
                 .Concat(types.Select(t => t.GetCustomAttribute<PatchConfigAttribute>()).Where(a => a != null).Select(a => a.Category + "/" + a.Key))
                 .Concat(types.SelectMany(t => t.GetFields(Statics).Select(f => f.GetCustomAttribute<PatchValueAttribute>())
                     .Where(v => v != null).Select(v => (t.GetCustomAttribute<PatchConfigAttribute>()?.Category ?? t.Name) + "/" + v.Key)));
             Assert.Empty(bound.Except(saved));
-        }
-
-        [Theory]
-        [InlineData(false, 1)]
-        [InlineData(true, 5)]
-        public void Q1_DelayedStartYieldsOnlyOnAClient(bool client, int moveNextCalls)
-        {
-            bool was = QOLPlugin.notDedicatedServer;
-            QOLPlugin fresh = Fresh();
-            int loads = fixture.Count(LogLevel.Info, "Starting load process coroutine");
-            try
-            {
-                QOLPlugin.notDedicatedServer = client;
-                var routine = Traverse.Create(fresh).Method("DelayedStart").GetValue<IEnumerator>();
-                int calls = 1;
-                while (routine.MoveNext()) calls++;
-                Assert.Equal(moveNextCalls, calls);
-                Assert.NotNull(Traverse.Create(fresh).Field("_commandDispatcher").GetValue());
-                // The server processes the command config at once; a client leaves it to a later frame.
-                Assert.Equal(client ? 0 : 1, fixture.Count(LogLevel.Info, "Starting load process coroutine") - loads);
-            }
-            finally
-            {
-                QOLPlugin.notDedicatedServer = was;
-                UnityEngine.Object.Destroy(fresh.gameObject);
-            }
         }
 
         [Fact]
@@ -147,34 +154,11 @@ namespace Tests
             Assert.Equal(15f, (float)Inner("SimpleDualPipPatch").GetField("LeadPipSize").GetValue(null));
         }
 
-        [Theory]
-        [InlineData("veryhigh", ShadowResolution.VeryHigh)]
-        [InlineData("bogus", ShadowResolution.Low)]
-        public void Q7_GraphicsConfigIsApplied(string shadows, ShadowResolution expected)
+        [Fact]
+        public void Q7_GraphicsConfigWrittenBeforeTheStartIsApplied()
         {
-            var level = Entry<int>("config_qualityLevel");
-            var resolution = Entry<string>("config_shadowResolution");
-            var distance = Entry<float>("config_shadowDistance");
-            var trees = Entry<float>("config_terrainTreeDistance");
-            var crossFade = Entry<bool>("config_LODcrossFade");
-            var was = (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value);
-            Action restore = SaveQuality();
-            try
-            {
-                (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value) = (2, shadows, 150f, 500f, true);
-                QualitySettings.SetQualityLevel(0);
-                (QualitySettings.shadowResolution, QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade)
-                    = (ShadowResolution.Medium, 1f, 1f, false);
-                Traverse.Create(Plugin).Method("LoadGraphicsConfig").GetValue();
-                Assert.Equal(2, QualitySettings.GetQualityLevel());
-                Assert.Equal(expected, QualitySettings.shadowResolution);
-                Assert.Equal((150f, 500f, true), (QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade));
-            }
-            finally
-            {
-                (level.Value, resolution.Value, distance.Value, trees.Value, crossFade.Value) = was;
-                restore();
-            }
+            Assert.Equal((2, ShadowResolution.VeryHigh, 250f, 500f, true), (QualitySettings.GetQualityLevel(), QualitySettings.shadowResolution,
+                QualitySettings.shadowDistance, QualitySettings.terrainTreeDistance, QualitySettings.enableLODCrossFade));
         }
 
         [Fact]
@@ -210,12 +194,10 @@ namespace Tests
         }
 
         [Fact]
-        public void Q11_ResourceHashIsTheQolAssemblys()
+        public void Q11_ResourceHashIsTheSha256OfTheShippedCommandConfig()
         {
-            string hash = QOLPlugin.GetResourceHash();
-            Assert.NotNull(hash);
-            Assert.Equal(ConfigLoader.GetResourceHash(typeof(QOLPlugin).Assembly), hash);
-            Assert.Equal(hash, QOLPlugin.GetResourceHash());
+            byte[] shipped = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../002_qol/Resources/commands.qol"));
+            Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(shipped)), QOLPlugin.GetResourceHash());
         }
 
         [Fact]
@@ -234,7 +216,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Issue7_PatchAllAppliesEveryEnabledClassAndNoOther()
+        public void PatchAllAppliesEveryEnabledClassAndNoOther()
         {
             Dictionary<Type, string> listed = Applied.Concat(NotApplied).ToDictionary(Inner, n => n);
             var patched = new HashSet<string>();

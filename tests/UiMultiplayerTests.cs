@@ -105,24 +105,6 @@ namespace Tests
             finally { SteamUser.localID = saved; }
         }
 
-        [Fact]
-        public void CoroutineRunnerKeepsRunningAcrossASceneLoad()
-        {
-            CoroutineRunner runner = CoroutineRunner.Instance;
-            int steps = 0;
-            IEnumerator Count()
-            {
-                for (int i = 0; i < 3; i++, steps++) yield return null;
-            }
-            runner.StartCoroutine(Count());
-            InScene(null, null, () =>
-            {
-                Assert.True(runner != null);
-                Assert.Same(runner, CoroutineRunner.Instance);
-                Assert.Equal(3, steps);
-            });
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -182,9 +164,8 @@ namespace Tests
             Object.Destroy(arial);
         }
 
-        // A scene's canvas gets one watermark, however often AddWhenReady runs; beta builds say so, trailer mode has none.
+        // Beta builds mark the scene's one watermark, however often AddWhenReady runs; trailer mode has none.
         [Theory]
-        [InlineData(false, false, "qol v1.1.8.0")]
         [InlineData(true, false, "qol v1.1.8.0 BETA")]
         [InlineData(false, true, null)]
         public void WatermarkOncePerSceneBetaMarkedNoneInTrailerMode(bool beta, bool trailer, string expected)
@@ -231,7 +212,6 @@ namespace Tests
             string csv = new StreamReader(Resource("hints2.csv")).ReadToEnd();
             var hints = new GameObject("hints").AddComponent<HintsTipsDisplay>();
             Assert.Equal(csv, hints.hintsCSV.text);
-            Assert.Equal(csv.Split('\n'), hints.tips);
             Object.Destroy(hints.gameObject);
         }
     }

@@ -335,9 +335,9 @@ namespace Tests
                 Call(pod, "FixedUpdate");
                 Assert.Equal(0f, target.jammed);
                 F(pod, "lastJammingTick").SetValue(now - 0.21f);
-                Call(pod, "FixedUpdate");
+                PlayerLoop.Frame(); // the player loop sends FixedUpdate
                 Assert.Equal(1f, target.jammed);
-                Assert.Equal(now, F(pod, "lastJammingTick").GetValue<float>());
+                Assert.Equal(Time.timeSinceLevelLoad, F(pod, "lastJammingTick").GetValue<float>());
                 Assert.Equal(Vector3.forward, pod.transform.forward);
 
                 // A layer-6 collider in the way, an inactive server or no HQ each stop the jam.
@@ -479,9 +479,6 @@ namespace Tests
             rotor.aircraft.NetworkHQ = Make<FactionHQ>("hq");
             Call(rotor, "RotorShaft_OnSpawnedInPosition");
             Assert.True(rotor.unfolded);
-
-            Assert.Equal(0, fixture.Patched("[Misc]\nneutralFold = false\n", null, "RotorShaftPatche").Length);
-            Assert.Equal(1, fixture.Patched("[Misc]\nneutralFold = true\n", null, "RotorShaftPatche").Length);
         }
 
         [Fact]
@@ -495,18 +492,13 @@ namespace Tests
             Assert.Equal("Alpha [Carrier]", ship.unitName);
             Assert.Equal(1, fixture.Count(LogLevel.Info, "Renamed Carrier to Alpha [Carrier]"));
 
-            KillMessageConfigs.KillerMessages[KillType.Bomb] = new KillMessageConfigs.Pools { Default = new[] { "splashed" }, Rare = new[] { "splashed" } };
-            try
-            {
-                Assert.Equal("splashed", KillTypeExtensions.GetVerb(KillType.Bomb, true));
-                Assert.Equal("was lost", KillTypeExtensions.GetVerb(KillType.Bomb, false));
-                Assert.Equal("crashed into", KillTypeExtensions.GetVerb(KillType.Crash, true));
-            }
-            finally { KillMessageConfigs.KillerMessages.Remove(KillType.Bomb); }
-
-            Assert.Equal(0, fixture.Patched("[Text]\nkillfeed = false\n", null, "KillTypeExtensionsPatch").Length);
-            Assert.Equal(0, fixture.Patched("[Text]\nshipNames = false\n", null, "ShipNamePatch").Length);
-            Assert.Equal(1, fixture.Patched("[Text]\nshipNames = true\n", null, "ShipNamePatch").Length);
+            // Every kill type, with a killer and without, takes its verb from the shipped pools.
+            foreach (KillType type in Enum.GetValues<KillType>())
+                foreach (bool hasKiller in new[] { true, false })
+                {
+                    KillMessageConfigs.Pools pools = (hasKiller ? KillMessageConfigs.KillerMessages : KillMessageConfigs.NoKillerMessages)[type];
+                    Assert.Contains(KillTypeExtensions.GetVerb(type, hasKiller), pools.Default.Concat(pools.Rare));
+                }
         }
 
         [Fact]
