@@ -301,7 +301,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Q46_TwilightBloomAndMoonHaze()
+        public void Q46_TwilightBloomMoonHazeAndFracturedMoon()
         {
             var level = Make<LevelInfo>();
             var bloom = Field<LevelInfo.Bloom>(level, "bloom");

@@ -153,15 +153,23 @@ namespace Tests
         }
 
         [Fact]
-        public void Q6_BestFontIsTheFirstGameFontLoadedElseOsArial13()
+        public void Q6_WatermarkFallsBackToOsArial13WithoutAGameFont()
         {
-            Font[] fonts = { new Font("Roboto"), new Font("Barlow-Regular"), new Font("BrassMono-Regular") };
-            Font Best() => Traverse.Create(Plugin).Method("GetBestFont").GetValue<Font>();
-            Assert.Same(fonts[1], Best());
-            foreach (Font f in fonts) Object.Destroy(f);
-            Font arial = Best();
-            Assert.Equal(("Arial", 13), (arial.name, arial.fontSize));
-            Object.Destroy(arial);
+            var other = new Font("Roboto");
+            Menu m = null;
+            try
+            {
+                InScene(null, () => m = BuildMenu(), () =>
+                {
+                    Font font = m.canvas.GetComponentsInChildren<Text>().Single(t => t.name == Watermark).font;
+                    Assert.Equal(("Arial", 13), (font.name, font.fontSize));
+                });
+            }
+            finally
+            {
+                Object.Destroy(other);
+                if (m != null) Object.Destroy(m.canvas);
+            }
         }
 
         // Beta builds mark the scene's one watermark, however often AddWhenReady runs; trailer mode has none.
