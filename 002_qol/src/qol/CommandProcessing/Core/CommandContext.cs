@@ -33,12 +33,14 @@ public class CommandContext
             return FindObject(spec.Substring(0, colon)).GetComponents<Component>().FirstOrDefault(c => c.GetType().Name == type)
                 ?? throw new ArgumentException($"no {type} on '{spec.Substring(0, colon)}'");
         }
-        return (object)PathLookup.Find(spec, true) ?? Resources.FindObjectsOfTypeAll<ScriptableObject>().FirstOrDefault(o => o.name == spec)
+        return (object)PathLookup.Find(spec, true) ?? AssetNamed<ScriptableObject>(spec)
             ?? throw new ArgumentException($"no object at '{spec}' and no asset named '{spec}'");
     }
 
     public T FindAsset<T>(string name) where T : Object =>
-        Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == name) ?? throw new ArgumentException($"no {typeof(T).Name} named '{name}'");
+        AssetNamed<T>(name) ?? throw new ArgumentException($"no {typeof(T).Name} named '{name}'");
+
+    private static T AssetNamed<T>(string name) where T : Object => Resources.FindObjectsOfTypeAll<T>().FirstOrDefault(o => o.name == name);
 
     // A comma-separated list of mount names; "empty" leaves that slot without a weapon.
     public List<WeaponMount> FindMounts(string list) =>
