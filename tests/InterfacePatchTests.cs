@@ -92,7 +92,7 @@ namespace Tests
         [Fact]
         public void Q39_JammedMarkersAndIconsFadeWithoutWobble()
         {
-            foreach ((float blue, float strength, float alpha) in new[] { (0.02f, 0.25f, 0.5f), (0.02f, 0.6f, 0.01f), (0.5f, 0.25f, 1f) })
+            foreach ((float blue, float strength, float alpha) in new[] { (0.02f, 0.25f, 0.5f), (0.02f, 0.6f, 0.01f), (1f, 0.25f, 1f) })
             {
                 var marker = Make<HUDUnitMarker>();
                 marker.image = MakeImage(new Color(1f, 0f, blue, 1f));
@@ -115,8 +115,6 @@ namespace Tests
         [Fact]
         public void Q40_BetterPipFillsRangeRingWithinMaxRange()
         {
-            Texture2D[] textures = new[] { "leadPipper", "CCIP_pipper", "CircleThick", "boresight" }
-                .Select(n => new Texture2D(64, 64) { name = n }).ToArray();
             CameraStateManager camera = MakeCamera();
             var hud = Make<HUDBoresightState>();
             Image[] images = new[] { "projectedPosition", "targetPosition", "boresight", "line" }.Select(n =>
@@ -125,7 +123,7 @@ namespace Tests
                 SetField(hud, n, image);
                 return image;
             }).ToArray();
-            images[2].sprite = Sprite.Create(textures[3], new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
+            images[2].sprite = Sprite.Create(new Texture2D(64, 64) { name = "boresight" }, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f));
             var info = ScriptableObject.CreateInstance<WeaponInfo>();
             info.targetRequirements.maxRange = 1200f;
             info.muzzleVelocity = 1000f;
@@ -135,6 +133,11 @@ namespace Tests
             var target = Make<Unit>("target");
             target.transform.position = new Vector3(0f, 0f, 600f);
 
+            // Before the pip textures are loaded the game's own pips are left as they are.
+            hud.UpdateWeaponDisplay(aircraft, new List<Unit> { target });
+            Assert.Null(images[1].transform.Find("RangeRing"));
+            Texture2D[] textures = new[] { "leadPipper", "CCIP_pipper", "CircleThick" }
+                .Select(n => new Texture2D(64, 64) { name = n }).Append(images[2].sprite.texture).ToArray();
             hud.UpdateWeaponDisplay(aircraft, new List<Unit> { target });
             Image ring = images[1].transform.Find("RangeRing").GetComponent<Image>();
             Assert.Equal(0.5f, ring.fillAmount, 3);
@@ -164,7 +167,8 @@ namespace Tests
             Assert.Equal(Vector3.one * 10000f, position);
             Assert.False(crosshair.enabled || circle.enabled);
 
-            // The turret's direction is read as a point: (0,0,1) lies ahead of the camera, (0,0,-1) behind it.
+            // The turret's direction is taken from the camera: ahead of it while the turret faces the camera's way.
+            camera.mainCamera.transform.position = new Vector3(0f, 0f, 100f);
             var turret = Make<Turret>("turret");
             SetField(hud, "turret", turret);
             hud.Refresh(camera.mainCamera, out position);
@@ -180,7 +184,7 @@ namespace Tests
             var gun = Make<Gun>("gun");
             SetField(hud, "gun", gun);
             hud.Refresh(camera.mainCamera, out position);
-            Assert.Equal(new Vector3(960f, 540f, 1000f), position);
+            Assert.Equal(new Vector3(960f, 540f, 900f), position);
             Destroy(camera, hud, crosshair, circle, turret, gun);
         }
 
@@ -360,7 +364,7 @@ namespace Tests
             Assert.False(Field<Light>(weak, "animatedLight").enabled);
             weak.gameObject.SetActive(false);
             weak.gameObject.SetActive(true);
-            Assert.Equal(250f, Field<float>(weak, "lightIntensity"));
+            Assert.Equal(50f, Field<float>(weak, "lightIntensity"));
             ExposureController.brightLights.Remove(Field<Light>(strong, "animatedLight"));
 
             Object.Destroy(lamp);
@@ -397,6 +401,9 @@ namespace Tests
             Assert.False(particles.gameObject.activeSelf);
             Call(particles, "DetachTimer");
             Assert.Same(engine.transform, particles.transform.parent);
+            particles.gameObject.SetActive(true);
+            Call(particles, "DetachTimer");
+            Assert.Null(particles.transform.parent);
             Object.Destroy(engine);
             Destroy(vapour, contrail);
         }

@@ -175,6 +175,12 @@ namespace Tests
             Assert.Equal(Vector3.one, m.GetComponent<Rigidbody>().velocity);
             Assert.Equal(1u, m.Identity.NetId);
             Assert.Equal(1u, F(objects, "lastNetId").GetValue<uint>());
+            uint netId = 1;
+            foreach (Missile ownerless in new[] { spawner.SpawnMissile(def, Vector3.one, Quaternion.identity, Vector3.one, null, null), spawner.SpawnMissile(prefab.gameObject, Vector3.one, Quaternion.identity, Vector3.one, null, null) })
+            {
+                made.Add(ownerless.gameObject);
+                Assert.Equal((Vector3.zero, PersistentID.None, ++netId), (ownerless.NetworkstartOffsetFromOwner, ownerless.ownerID, ownerless.Identity.NetId));
+            }
 
             var tank = Make<GroundVehicle>("tank");
             tank.gameObject.AddComponent<Rigidbody>();
@@ -182,7 +188,7 @@ namespace Tests
             tank.definition.unitName = "Tank";
             GroundVehicle v = spawner.SpawnVehicle(tank.gameObject, new GlobalPosition(5, 0, 0), Quaternion.identity, Vector3.zero, null, "t1", 0.7f, true, null);
             made.Add(v.gameObject);
-            Assert.Equal((new Vector3(5, 0, 0), "Tank", "t1", 0.7f, true, 2u), (v.transform.position, v.unitName, v.NetworkUniqueName, v.skill, v.holdPosition, v.Identity.NetId));
+            Assert.Equal((new Vector3(5, 0, 0), "Tank", "t1", 0.7f, true, 4u), (v.transform.position, v.unitName, v.NetworkUniqueName, v.skill, v.holdPosition, v.Identity.NetId));
             Assert.Same(v.GetComponent<Rigidbody>(), v.rb);
         }
 
@@ -401,13 +407,13 @@ namespace Tests
                     Assert.Equal(runs ? -5f : 0f, seenThreshold);
                 }
 
-                // At level time 0 (a multiple of 100 s) the postfix hands the turret an aircraft not yet engaged by its unit.
+                // In the first 10 s of each 100 s of level time the postfix hands the turret an aircraft not yet engaged by its unit.
                 turret.attachedUnit.persistentID = new PersistentID { Id = 9 };
                 var ownMissile = Candidate("SAM2", false, 0, null);
                 ownMissile.ownerID = turret.attachedUnit.persistentID;
-                levelLoad.SetValue(null, Time.time);
-                foreach ((int known, bool ownUnknown, bool assigned) in new[] { (1, false, true), (2, false, false), (0, true, false) })
+                foreach ((int known, bool ownUnknown, bool assigned, float levelTime) in new[] { (1, false, true, 100.25f), (2, false, false, 100.25f), (0, true, false, 100.25f), (0, false, false, 150f) })
                 {
+                    levelLoad.SetValue(null, Time.time - levelTime);
                     var plane = Make<Aircraft>("plane");
                     for (int i = 0; i < known; i++) plane.missileWarning.knownMissiles.Add(Candidate("AAM1", false, 0, plane));
                     if (ownUnknown) F(plane.missileWarning, "unknownMissiles").GetValue<List<Missile>>().Add(ownMissile);

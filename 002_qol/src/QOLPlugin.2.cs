@@ -135,6 +135,7 @@ public partial class QOLPlugin : BaseUnityPlugin
             if (delayTimerValue > 0.0f && !activatedValue)
             {
                 ActivateVLSBoosters(__instance);
+                missilesWithActivatedBoosters.RemoveWhere(missile => missile == null);
                 missilesWithActivatedBoosters.Add(__instance);
             }
         }
@@ -374,13 +375,13 @@ public partial class QOLPlugin : BaseUnityPlugin
             gameObject.SetActive(true);
             gameObject.GetComponent<Rigidbody>().velocity = velocity;
             Missile component = gameObject.GetComponent<Missile>();
-            // A null owner yields no HQ and PersistentID.None.
+            // A null owner yields no HQ, PersistentID.None and no offset.
             component.NetworkHQ = ((owner != null) ? owner.NetworkHQ : null);
             component.NetworkunitName = component.definition.unitName;
             component.NetworkownerID = ((owner != null) ? owner.persistentID : PersistentID.None);
             component.SetTarget(target);
             component.NetworkstartPosition = launchPosition.ToGlobalPosition();
-            component.NetworkstartOffsetFromOwner = launchPosition - owner.transform.position;
+            component.NetworkstartOffsetFromOwner = ((owner != null) ? launchPosition - owner.transform.position : Vector3.zero);
             component.NetworkstartingVelocity = velocity;
             component.NetworkstartRotation = rotation;
             // A null owner connection means no client is given authority over the missile.
@@ -425,7 +426,7 @@ public partial class QOLPlugin : BaseUnityPlugin
             component.NetworkownerID = ((owner != null) ? owner.persistentID : PersistentID.None);
             component.SetTarget(target);
             component.NetworkstartPosition = launchPosition.ToGlobalPosition();
-            component.NetworkstartOffsetFromOwner = launchPosition - owner.transform.position;
+            component.NetworkstartOffsetFromOwner = ((owner != null) ? launchPosition - owner.transform.position : Vector3.zero);
             component.NetworkstartingVelocity = velocity;
             component.NetworkstartRotation = rotation;
             __instance.ServerObjectManager.Spawn(gameObject, null);

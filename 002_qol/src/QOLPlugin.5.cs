@@ -222,10 +222,10 @@ public partial class QOLPlugin : BaseUnityPlugin
                 return true;
             }
 
-            // Only a blue channel under 0.05 counts as jammed. For example, jammingStrength 0.25
+            // A blue channel under 1 counts as jammed. For example, jammingStrength 0.25
             // gives alpha 1 - 0.5 = 0.5, and 0.6 gives -0.2, which is clamped to 0.01 so the
             // marker never becomes fully transparent.
-            if (__instance.image.color.b < 1 && __instance.image.color.b < 0.05f)
+            if (__instance.image.color.b < 1 || __instance.image.color.b < 0.05f)
             {
                 // Set to very low alpha while jammed to act as a flicker effect during jamming
                 __instance.image.color = __instance.image.color.WithAlpha(Mathf.Max(0.01f, 1.0f - (jammingStrength * 2)));
@@ -258,7 +258,7 @@ public partial class QOLPlugin : BaseUnityPlugin
             // This follows the same rule as the HUD marker: strength 0.3 gives alpha 0.4, and
             // anything from 0.495 up is held at 0.01. There is no hidden check here, so the
             // original never runs for map icons while this patch is applied.
-            if (__instance.iconImage.color.b < 1 && __instance.iconImage.color.b < 0.05f)
+            if (__instance.iconImage.color.b < 1 || __instance.iconImage.color.b < 0.05f)
             {
                 // Set to very low alpha while jammed to act as a flicker effect during jamming
                 __instance.iconImage.color = __instance.iconImage.color.WithAlpha(Mathf.Max(0.01f, 1.0f - (jammingStrength * 2)));

@@ -48,14 +48,15 @@ namespace qol
             }
 
             /// <summary>
-            /// Returning false means the original DetachTimer never runs, in any culling state.
+            /// Returning false skips the original DetachTimer while the object is culled (inactive);
+            /// a visible object still detaches.
             /// </summary>
             [HarmonyPatch("DetachTimer")]
             [HarmonyPrefix]
             static bool DetachTimer_Prefix(DamageParticles __instance)
             {
                 // Prevent the timer from detaching when in culled scene
-                return false;
+                return __instance.gameObject.activeInHierarchy;
             }
         }
     }

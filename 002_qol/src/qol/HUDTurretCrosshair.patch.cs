@@ -33,7 +33,8 @@ namespace qol
 
                     if (turret != null && mainCamera != null)
                     {
-                        Vector3 point = turret.GetDirection();
+                        // GetDirection is a direction, so the point lies along it from the camera.
+                        Vector3 point = mainCamera.transform.position + turret.GetDirection();
 
                         // The dot product is positive only for points in front of the camera.
                         // Points behind it would project to mirrored screen positions.

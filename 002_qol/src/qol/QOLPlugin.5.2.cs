@@ -90,6 +90,7 @@ namespace qol
                             // Stale count confirmed, remove it
                             rel.Count = 0;
                             itemRel.Relationships.RemoveAt(i);
+                            currentCounts.Remove(key);
                         }
                     }
                 }

@@ -89,11 +89,13 @@ public partial class QOLPlugin
             Vector3 targetAccelSmoothed = (Vector3)targetAccelSmoothedField.GetValue(__instance);
             
             // Any missing texture causes a fresh search by name, and setupDone is reset so
-            // SetupPip builds the sprites from the new textures.
+            // SetupPip builds the sprites from the new textures. Until all three are loaded the
+            // game's own pips are left as they are.
             if (pipTex1 == null || pipTex2 == null || pipTex3 == null)
             {
                LoadTextures();
                setupDone = false;
+               if (pipTex1 == null || pipTex2 == null || pipTex3 == null) return;
             }
 
             // Unity's overloaded == treats a destroyed Image as null, so a ring destroyed with its

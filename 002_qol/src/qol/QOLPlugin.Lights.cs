@@ -1,5 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 
@@ -25,13 +26,17 @@ namespace qol
                 return PatchConfig.PatchConfigRegistry.IsEnabled(typeof(QOLPlugin.LightAnimation_Patch));
             }
 
+            static readonly ConditionalWeakTable<LightAnimation, object> brightened = new ConditionalWeakTable<LightAnimation, object>();
+
             [HarmonyPatch("OnEnable")]
             [HarmonyPrefix]
             static bool OnEnablePrefix(LightAnimation __instance)
             {
                 var traverse = Traverse.Create(__instance);
-                // The stored field is overwritten, so each OnEnable multiplies again: 10 becomes
-                // 50, then 250 after a re-enable.
+                // Only the first OnEnable multiplies; the table stops a re-enable (e.g. a pooled
+                // effect) from multiplying again, so 10 becomes 50 and stays 50.
+                if (brightened.TryGetValue(__instance, out _)) return false;
+                brightened.Add(__instance, null);
                 float originalLightIntensity = traverse.Field("lightIntensity").GetValue<float>();
 
                 // Multply brightness by 5

@@ -892,7 +892,7 @@ namespace qol
                             1f,
                             1f,
                             1f,
-                            Mathf.Min(shockwaveOpacity, 0f)
+                            Mathf.Max(shockwaveOpacity, 0f)
                         );
                     logger.LogInfo($"vaporCloud {vaporCloud} set opacity to {shockwaveOpacity}");
                     

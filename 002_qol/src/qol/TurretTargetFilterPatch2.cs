@@ -91,9 +91,9 @@ namespace qol
             [HarmonyPostfix]
             private static void FilterTargets_Postfix(Turret __instance, Unit targetCandidate, float priorityThreshold)
             {
-                // Passes only when timeSinceLevelLoad is an exact multiple of 100 seconds (100 /
-                // 10 = 10, and 10 % 10 = 0). With float frame times, that happens rarely.
-                if (Time.timeSinceLevelLoad / 10f % 10f != 0f)
+                // Passes only in the first 10 seconds of every 100 seconds of timeSinceLevelLoad
+                // (100.25 / 10 = 10.025, whole part 10, and 10 % 10 = 0).
+                if ((int)(Time.timeSinceLevelLoad / 10f) % 10 != 0)
                 {
                     return;
                 }
